@@ -1,0 +1,5 @@
+namespace TrimViewer;
+
+public partial class App : System.Windows.Application
+{
+}
