@@ -1,4 +1,3 @@
-using IniFileCtrl;
 
 namespace TrimViewer {
     /// <summary>
