@@ -885,10 +885,10 @@ namespace TrimViewer
                                                 TextBoxTrimAvsOld.Text = "Trim情報が見つかりませんでした\r\n番組の解像度が変わった場合があります。Murdoc cutter等で録画マージンを切り取ると読める場合があります\r\n全範囲選択情報を仮Trimとして扱います";
 
                                                 string targetTs = "";
-                                                if (File.Exists(tempDecodeDirectoryName))
+                                                if (File.Exists(tempDecodeFileName))
                                                 {
                                                     TextBoxTrimAvsOld.Text += "\r\n※一時ファイルからデータを取得します";
-                                                    targetTs = tempDecodeDirectoryName;
+                                                    targetTs = tempDecodeFileName;
                                                 }
                                                 else if (File.Exists(TextBoxTsName.Text))
                                                 {
@@ -1334,10 +1334,10 @@ namespace TrimViewer
                         TrimRange t = new TrimRange();
                         t.No = 1;
                         t.Start = 0;
-                        t.End = frameNo;
+                        t.End = newEndFrameNo;
                         t.IsChange = true;
                         t.InitStart = 0;
-                        t.InitEnd = frameNo;
+                        t.InitEnd = newEndFrameNo;
                         t.Status = "";
                         trimList.Add(t);
                     }
@@ -2402,6 +2402,7 @@ namespace TrimViewer
                 string keyframeName = Path.GetFileNameWithoutExtension(TextBoxTsName.Text) + ".keyframe";
                 try
                 {
+                    keyframeName = Path.Combine(Path.GetDirectoryName(TextBoxTsName.Text), keyframeName);
                     if (File.Exists(keyframeName))
                     {
                         FileSystem.DeleteFile(keyframeName, UIOption.AllDialogs, RecycleOption.SendToRecycleBin);
@@ -3412,7 +3413,7 @@ namespace TrimViewer
                 viw.ArrowKeyLNum = Settings.Instance.ArrowKeyL;
                 viw.ArrowKeyRNum = Settings.Instance.ArrowKeyR;
 
-                viw.SetDebugInfoChange(Settings.Instance.IsUseTrashBox);
+                viw.SetDebugInfoChange(Settings.Instance.IsViewerDebugMode);
             viw.ThumbWidth = Settings.Instance.ThumbWidth;
             viw.ThumbHeight = Settings.Instance.ThumbHeight;
             viw.IsLeftKeyUpReDraw = Settings.Instance.IsLeftKeyUpReDraw;
@@ -3466,7 +3467,7 @@ namespace TrimViewer
             Settings.Instance.CheckScrollDisp = viw.IsScrollDisp;
             Settings.Instance.NearPanelMode = viw.NearPanelMode;
             Settings.Instance.ThumbTimeMode = viw.ThumbTimeMode;
-            Settings.Instance.IsUseTrashBox = viw.IsDebug;
+            Settings.Instance.IsViewerDebugMode = viw.IsDebug;
             Settings.Instance.IsNearPanelMin = viw.IsNearPanelMin;
 
             //コメント情報

@@ -2575,7 +2575,7 @@ namespace TrimViewer
         /// <summary>
         /// Adds a trim at the displayed frame, checking trims in list order. If the frame is before
         /// a trim's start, the new trim runs up to that start − 1. If it is strictly inside a trim,
-        /// the selected trim is split after confirmation. If it is after every trim, the new trim
+        /// that trim is split after confirmation. If it is after every trim, the new trim
         /// runs to _totalFramCalc. A frame equal to a trim's start or end is refused.
         /// </summary>
         private bool TrimInsert()
@@ -2641,10 +2641,10 @@ namespace TrimViewer
                 }
                 if (mresult == MessageBoxResult.OK)
                 {
-                    // The trim that is split is the one selected in the list. Its end becomes the
-                    // frame before the displayed one. Example: [100,500] split at 300 gives
-                    // [100,299] and [300,500].
-                    TrimRange otr = this.GetNowTrimRange(this.trimList, this.TrimListBox);
+                    // The trim that is split is the one the loop found, just before index no. Its
+                    // end becomes the frame before the displayed one. Example: [100,500] split at
+                    // 300 gives [100,299] and [300,500].
+                    TrimRange otr = this.trimList[no - 1];
                     TrimRange ntr = new TrimRange();
                     ntr.No = 0;
                     ntr.Start = this.NowDispPreviewFrameNum;
