@@ -267,6 +267,22 @@ namespace TrimViewer
         #region ダークモード更新
         private void CheckDarkMode()
         {
+            if (!Settings.Instance.IsDarkMode) return;
+
+            // 入力欄は文字用の配色、背後のウインドウはグループボックス用の背景
+            foreach (var tb in new TextBox[] { TextBoxTrimAvs, TextBoxTrimAvsOld, TextBoxTrimInfo, TextBoxBiasNum, TS_Info, TextBoxLog })
+            {
+                tb.Background = brushesTextBackGround;
+                tb.Foreground = brushesTextForeGround;
+            }
+            this.Background = brushesGroupBoxBackGround;
+            StatusLog.Background = brushesGroupBoxBackGround;
+            // ファイル名の行は継承、ラベル・チェックボックスは個別に明るい文字色
+            this.Foreground = brushesTextForeGround;
+            foreach (var c in new Control[] { labelTsTest, StatusLabel, CheckBoxAutoSave, CheckBoxUseBias })
+            {
+                c.Foreground = brushesTextForeGround;
+            }
         }
         #endregion
         #region コンフィグ更新出力---------------------------------------
