@@ -2104,6 +2104,7 @@ namespace TrimViewer
                 {
                     TS_Info.Text = "【一時ファイルを優先読み込みします】\n" + await GetTsInfoSync(tempDecodeFileName);
                     UpdateThumbWithAccessTestAndNewTrimCheck(true, isNewTrimCheck);
+                    BtnOpenViewerWindow.IsEnabled = true;
                     return;
                 }
                 else

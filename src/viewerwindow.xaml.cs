@@ -1168,7 +1168,7 @@ namespace TrimViewer
         /// </summary>
         private ThumbBuffer TBufferThumbAdd(int dispFrameNo, Mat thumbMat, List<ThumbBuffer> ltb, bool IsTBffSeaq, double _fps, uint buff_max)
         {
-            if (ltb.Count >= buff_max)
+            if (ltb.Count > 0 && ltb.Count >= buff_max)
             {
                 TBufferRemoveOne(ltb, IsTBffSeaq);
             }
@@ -1605,7 +1605,7 @@ namespace TrimViewer
                     totalSW.Start();
                     IsMoviePlaySliderChange = false;
                     nextframe = this.CalcMSecToFrameNo(nextframmsec, this._mov_fps);
-                    this.WriteFrameInfo("SliderPosMove:" + CalcMSecToFrameNo(nextframe,this._mov_fps).ToString(), Brushes.Black);
+                    this.WriteFrameInfo("SliderPosMove:" + nextframe.ToString(), Brushes.Black);
                 }
                 else
                 {
@@ -2827,7 +2827,7 @@ namespace TrimViewer
             else
             {
                 this.IsLeftShiftKeyDown = false;
-                if(this.IsKeyProc || this.IsDrawPreview| this.IsPreviewWaitFlag | this.IsPreviewFollow | this.IsScrollUpdateWaitFlag | this.IsDrawPreview | this.IsNowGetFrameThumb)
+                if(this.IsKeyProc || this.IsDrawPreview| this.IsPreviewWaitFlag | this.IsPreviewFollow | this.IsDrawPreview | this.IsNowGetFrameThumb)
                 {
                     this.IsScrollUpdateWaitFlag = true;
                     return;
@@ -3550,6 +3550,7 @@ namespace TrimViewer
             this.scrollPanelSizeChange = false; //サムネ更新時サイズ設定
             this.scrollCenterLeft = this.GetThumbCenter() - (this.scroll_frame_disp_width / 2);
             Canvas.SetLeft(this.ThumbCenterBorder, this.scrollCenterLeft - 1); //Border 左のBolder分さらにずらすと良い
+            Canvas.SetLeft(this.ThumbNowPositionRect, this.scrollCenterLeft);
             this.NearPanelSetCenter(this.scrollCenterPos);
             this.ThumbCenterBorder.Visibility = Visibility.Visible;
         }
