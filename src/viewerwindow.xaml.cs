@@ -619,14 +619,15 @@ namespace TrimViewer
 
             // Disposal comes after the dialog, so a cancelled close leaves the capture and the
             // cache usable.
-            this.vCapture.Dispose();
+            // The lock waits for a frame read that is still running on a worker task.
+            lock (this.vCapture) this.vCapture.Dispose();
             foreach(ThumbBuffer tbf in this.tbuff)
             {
                 if(tbf.OrgImg != null) tbf.OrgImg.Dispose();
                 if (tbf.ThumbImg != null) tbf.ThumbImg.Dispose();
             }
             this.tbuff.Clear();
-            this.oldScrollImage.Dispose();
+            if (this.oldScrollImage != null) this.oldScrollImage.Dispose();
         }
 
         /// <summary>
@@ -973,43 +974,48 @@ namespace TrimViewer
             return await Task.Run(() =>
             {
                 Mat buf = new Mat();
-                if (IsvCapActive(vCap))
+                // The lock keeps a second worker and Closing off the capture until this seek
+                // and read are done, so each caller gets the frame it asked for.
+                lock (vCap)
                 {
-                    double framemsec = ((double)(1000 * adjustFrameNum / vCap.Fps));
-                    try { vCap.Set(VideoCaptureProperties.PosMsec, framemsec); }
-                    catch  { return null;}
-                    try
+                    if (IsvCapActive(vCap))
                     {
-                        Mat fb = vCap.RetrieveMat();
-                        if (fb != null)
+                        double framemsec = ((double)(1000 * adjustFrameNum / vCap.Fps));
+                        try { vCap.Set(VideoCaptureProperties.PosMsec, framemsec); }
+                        catch  { return null;}
+                        try
                         {
-                            if (!fb.Empty())
+                            Mat fb = vCap.RetrieveMat();
+                            if (fb != null)
                             {
-                                Mat dmat = new Mat();
-                                OpenCvSharp.Size szd = new OpenCvSharp.Size(pw, ph);
-                                Cv2.Resize(fb, dmat, szd, 0, 0, InterpolationFlags.Linear);
-                                buf = dmat;
+                                if (!fb.Empty())
+                                {
+                                    Mat dmat = new Mat();
+                                    OpenCvSharp.Size szd = new OpenCvSharp.Size(pw, ph);
+                                    Cv2.Resize(fb, dmat, szd, 0, 0, InterpolationFlags.Linear);
+                                    buf = dmat;
+                                }
+                                else
+                                {
+                                    fb.Dispose();
+                                    return null;
+                                }
+                                fb.Dispose();
+                            }
+                        }
+                        catch 
+                        {
+                            String errMessage = "TSファイルの読み込み時にエラーが発生しました";
+                            if (isBeep)
+                            {
+                                System.Windows.MessageBox.Show(errMessage, "TSアクセスエラー", MessageBoxButton.OK, MessageBoxImage.Error);
                             }
                             else
                             {
-                                fb.Dispose();
-                                return null;
+                                System.Windows.MessageBox.Show(errMessage, "TSアクセスエラー", MessageBoxButton.OK);
                             }
-                            fb.Dispose();
+                            return null;
                         }
-                    }
-                    catch 
-                    {
-                        String errMessage = "TSファイルの読み込み時にエラーが発生しました";
-                        if (isBeep)
-                        {
-                            System.Windows.MessageBox.Show(errMessage, "TSアクセスエラー", MessageBoxButton.OK, MessageBoxImage.Error);
-                        }
-                        else
-                        {
-                            System.Windows.MessageBox.Show(errMessage, "TSアクセスエラー", MessageBoxButton.OK);
-                        }
-                        return null;
                     }
                 }
                 return buf;
@@ -1252,7 +1258,8 @@ namespace TrimViewer
                                 this.NowDispPreviewFrameNum = dispFrameNo;
                                 isFrameGet = true;
                                 //Display
-                                IntPtr intPtr = framebuf.ToBitmap().GetHbitmap();
+                                using var bitSrc = framebuf.ToBitmap();
+                                IntPtr intPtr = bitSrc.GetHbitmap();
                                 // GetHbitmap creates a GDI bitmap that the garbage collector does
                                 // not free. The finally deletes it once the BitmapSource has been
                                 // built from it.
@@ -1485,8 +1492,14 @@ namespace TrimViewer
             return await Task.Run(() =>
             {
                 OpenCvSharp.Size dispSiz = new OpenCvSharp.Size(this.ImageWidth, this.ImageHeight);
-                this.vCapture.Set(VideoCaptureProperties.PosMsec, dispFrameMsec);
-                Mat framebuf = this.vCapture.RetrieveMat();
+                Mat framebuf;
+                lock (this.vCapture)
+                {
+                    // Closing may have disposed the capture before this task started.
+                    if (this.vCapture.IsDisposed) return null;
+                    this.vCapture.Set(VideoCaptureProperties.PosMsec, dispFrameMsec);
+                    framebuf = this.vCapture.RetrieveMat();
+                }
                 if (framebuf != null)
                 {
                     if (!framebuf.Empty())
@@ -1533,7 +1546,8 @@ namespace TrimViewer
                 {
                     if (!framebuf.Empty())
                     {
-                        IntPtr intPtr = framebuf.ToBitmap().GetHbitmap();
+                        using var bitSrc = framebuf.ToBitmap();
+                        IntPtr intPtr = bitSrc.GetHbitmap();
                         try
                         {
                             this.PreviewImage.Source = Imaging.CreateBitmapSourceFromHBitmap(intPtr,
@@ -2939,6 +2953,7 @@ namespace TrimViewer
                     if (img.Empty())
                     {
                         this.WriteFrameInfo("静止画用のフレームの取得できませんでした。", Brushes.Red);
+                        img.Dispose();
                         return;
                     }
                     // OpenCV picks the image format from the file extension.
@@ -3769,7 +3784,7 @@ namespace TrimViewer
                             Mat newMat = this.GetFrameToThumb(dispFrame, this.vCapture, this.scroll_frame_image_width, this.scroll_frame_image_height, rc, this.oldScrollImage, IsBeep);
                             String timeStrings;
                             // The decoded Mat is added to the cache only when the cache already
-                            // holds entries.
+                            // holds entries, and is disposed otherwise.
                             if (this.tbuff.Count != 0)
                             {
                                 tbuffer = this.TBufferThumbAdd(dispFrame, newMat, this.tbuff, this.IsTBfferSeaq, this._mov_fps, this.ThumbBufferMax);
@@ -3789,6 +3804,7 @@ namespace TrimViewer
                             else
                             {
                                 timeStrings = GetFrameToTimeSpanString(dispFrame,this._mov_fps);
+                                newMat?.Dispose();
                             }
                             Cv2.PutText(this.oldScrollImage, timeStrings, new OpenCvSharp.Point(rc.Left + 4, this.scroll_panel_height - 4), HersheyFonts.HersheyPlain, 1, new Scalar(0, 0, 0),1, LineTypes.Link4);
                         }
@@ -3799,6 +3815,7 @@ namespace TrimViewer
                             {
                                 tbuffer = this.TBufferThumbAdd(dispFrame, newMat, this.tbuff, this.IsTBfferSeaq, this._mov_fps, this.ThumbBufferMax);
                             }
+                            else newMat?.Dispose();
                         }
                         // Closing stops the rebuild between tiles, so no further frames are
                         // decoded.
@@ -3833,7 +3850,8 @@ namespace TrimViewer
             // SubMat takes an end column, not a width. The end is x plus the panel width, kept
             // between one tile past x and the full strip width.
             int w = (int)(ConvertRangeDouble(x + (int)this.scrollPanelWidth, x + (int)scroll_frame_disp_width, scrollImgWidth));
-            IntPtr intPtr = this.oldScrollImage.SubMat(0, this.scroll_panel_height, x, w).ToBitmap().GetHbitmap();
+            using var bitSrc = this.oldScrollImage.SubMat(0, this.scroll_panel_height, x, w).ToBitmap();
+            IntPtr intPtr = bitSrc.GetHbitmap();
             try
             {
                 ThumbScrollImage.Source = Imaging.CreateBitmapSourceFromHBitmap(intPtr,
@@ -4280,7 +4298,8 @@ namespace TrimViewer
             Mat gmat = new Mat();
             OpenCvSharp.Size szd = new OpenCvSharp.Size((int)NearFrame.Width, (int)NearFrame.Height);
             Cv2.Resize(tbuffer.ThumbImg, gmat, szd, 0, 0, InterpolationFlags.Linear);
-            IntPtr intPtr = gmat.ToBitmap().GetHbitmap();
+            using var bitSrc = gmat.ToBitmap();
+            IntPtr intPtr = bitSrc.GetHbitmap();
             try
             {
                 NearFrame.Source = Imaging.CreateBitmapSourceFromHBitmap(
@@ -4327,7 +4346,8 @@ namespace TrimViewer
                 }
             }
             //新規を反映
-            IntPtr intPtr = newSlider.ToBitmap().GetHbitmap();
+            using var bitSrc = newSlider.ToBitmap();
+            IntPtr intPtr = bitSrc.GetHbitmap();
             try
             {
                     this.sliderImage.Source = Imaging.CreateBitmapSourceFromHBitmap(intPtr,
