@@ -198,7 +198,7 @@ namespace TrimViewer
             if (set == null) {
                 // 何かの原因でアクセスが出来なかった場合のリトライ処理
                 TextBoxLog.Text = "設定読み込みリトライ:\r\n" + configFilename;
-                System.Threading.Tasks.Task.Delay(500);
+                System.Threading.Tasks.Task.Delay(500).Wait();
 
                 // リトライチェック
                 set = Settings.ReadConfig();
@@ -450,14 +450,14 @@ namespace TrimViewer
                 }
                 return;
             }
-            // At most 8 digits, or 9 characters with the sign, which keeps the value inside int
-            // range. Input past that position is swallowed.
+            // At most 9 digits, or 10 characters with the sign, which keeps the value inside int
+            // range. Input into a value already that long is swallowed.
             int maxLength = 8;
             if (tb.Text.IndexOf("-") >= 0)
             {
                 maxLength = 9;
             }
-            if (selectLeft > maxLength)
+            if (tb.Text.Length - tb.SelectionLength > maxLength)
             {
                 e.Handled = true;
                 return;
@@ -1043,7 +1043,7 @@ namespace TrimViewer
 
             // GetHbitmap creates a GDI handle that garbage collection does not free. DeleteObject
             // in finally releases it even if the WPF copy fails.
-            var bitSrc = m.ToBitmap();
+            using var bitSrc = m.ToBitmap();
             var ip = bitSrc.GetHbitmap();
             try
             {
@@ -1827,7 +1827,7 @@ namespace TrimViewer
                 OpenCvSharp.Rect r1 = new OpenCvSharp.Rect(0, 0, tw, th);
                 OpenCvSharp.Cv2.Rectangle(m, r1, new OpenCvSharp.Scalar(0, 128, 0), 1);
 
-                var bitSrc = m.ToBitmap();
+                using var bitSrc = m.ToBitmap();
                 var ip = bitSrc.GetHbitmap();
                 try
                 {
@@ -1929,7 +1929,7 @@ namespace TrimViewer
                 OpenCvSharp.Rect r1 = new OpenCvSharp.Rect(0, 0, tw, th);
                 OpenCvSharp.Cv2.Rectangle(m, r1, new OpenCvSharp.Scalar(0, 128, 0), 1);
 
-                var bitSrc = m.ToBitmap();
+                using var bitSrc = m.ToBitmap();
                 var ip = bitSrc.GetHbitmap();
                 try
                 {
@@ -1957,8 +1957,9 @@ namespace TrimViewer
             /// <summary>
             /// Measures how many random seeks and reads the file serves in about one second. Counts
             /// map to grades: under 2 gives 1, under 8 gives 2, under 16 gives 3, under 30 gives 4,
-            /// otherwise 5. It returns -1 when the test is skipped or another test is still
-            /// running. Callers only start the end-frame scan when the grade is above 1.
+            /// otherwise 5. It returns -1 when another test is still running, and the default grade
+            /// 2 when the file is too short to test. Callers only start the end-frame scan when the
+            /// grade is above 1.
             /// </summary>
             private async Task<int> TSAccessCheck(string thumb_filename , int totalFrameCount)
         {
@@ -1975,7 +1976,7 @@ namespace TrimViewer
             if (totalFrameCount < (30 * 60 * 5))
             {
                 labelTsTest.Content = "Skip:サンプル数が少ない\r\n尺が5分未満です";
-                return -1;
+                return 2;
             }
 
             labelTsTest.Content = "★ TS読込テスト中(1秒間)\r\n遅い場合->エラー確認を！\r\n";
@@ -2840,6 +2841,7 @@ namespace TrimViewer
                             temp1m.Dispose();
                             return -1;
                         }
+                        temp1m.Dispose();
 
                         // The scan starts at FrameCount - 1 - EndSafeMargin, or at startflame when
                         // that lies inside the file. For example, 54000 frames with a margin of 10
@@ -2886,6 +2888,7 @@ namespace TrimViewer
                             {
                                 if (msw.ElapsedMilliseconds <= 8000 && (i < totalframe))
                                 {
+                                    tempm.Dispose();
                                     continue;
                                 }
                                 else
@@ -2928,11 +2931,11 @@ namespace TrimViewer
         #endregion
         #region　接続処理
         //終端位置情報の算出
-        private void BtnTotalFrameCheck_Click(object sender, RoutedEventArgs e)
+        private async void BtnTotalFrameCheck_Click(object sender, RoutedEventArgs e)
         {
             BtnOpenViewerWindow.IsEnabled = false;
             CallGetLastFrameSync(TextBoxTsName.Text);
-            Task.Delay(4000);
+            await Task.Delay(4000);
             BtnOpenViewerWindow.IsEnabled = true;
         }
         #endregion

@@ -246,15 +246,16 @@ namespace TrimViewer
             OptionSetting.DeepCopy(OptionSettingBackup);
             IsOptionChanged = false;
 
-            // From here on, the TextChanged and Checked handlers run. The thumbnail fields below
-            // are assigned after this point, so their handlers do fire.
+            // From here on, the TextChanged and Checked handlers run.
             IsNowInitialize = false;
 
-            // Set before the width and height text. If this ticks the box, ThumbSizeLink_Checked
-            // uses whatever width text is already present, and it skips when that parses to 0.
+            // IsThumbSizeCalcNow keeps the 16:9 lock from recomputing the saved width and height
+            // while they are loaded.
+            IsThumbSizeCalcNow = true;
             ThumbSizeLink.IsChecked = OptionSetting.IsThumbSizeCalc;
             TextBoxThumbHeight.Text = OptionSetting.ThumbHeight.ToString();
             TextBoxThumbWidth.Text = OptionSetting.ThumbWidth.ToString();
+            IsThumbSizeCalcNow = false;
 
             CheckBoxLeftKeyUp.IsChecked = OptionSetting.IsLeftKeyUpReDraw;
 
