@@ -500,7 +500,7 @@ namespace TrimViewer
                 this.scroll_frame_disp_width = this.scroll_frame_image_width + 2;
                 // Panel height is the thumbnail height plus the 9 px band and the 18 px label
                 // band. Example: 99 gives 126, and width 176 gives a tile of 178 with its border.
-                this.scroll_panel_height = this.scroll_frame_image_height + 9 + SCROLL_FRAME_TIME_HEIGHT;
+                this.scroll_panel_height = this.scroll_frame_image_height + SCROLL_FRAME_IMAGE_TOP + SCROLL_FRAME_TIME_HEIGHT;
                 this.ScrollDispSizeUpdate();
                 this.NearPanelSizeUpdate();
                 // UpdateThumb refuses to run while IsInitFlag is set, so the size updates above
@@ -3922,7 +3922,7 @@ namespace TrimViewer
             // quarters (132×74), modes 3 and 7 are full.
             int w = this.scroll_frame_image_width;
             int h = this.scroll_frame_image_height;
-            if (this.NearPanelMode < 4) this.scroll_skip_frame = 30;
+            if (this.NearPanelMode < 4) this.scroll_skip_frame = SCROLL_SKIP_FRAME;
             else this.scroll_skip_frame = 15;
             int sliW = (this.scroll_frame_image_width / this.scroll_skip_frame) - 3;
             this.ThumbNowPositionRect.Width = sliW<1? 1: sliW;
