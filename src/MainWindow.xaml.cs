@@ -2157,7 +2157,7 @@ namespace TrimViewer
                string soundPath = "C:\\Windows\\Media\\Windows Balloon.wav";
                if (File.Exists(soundPath))
                {
-                   SoundPlayer player = new SoundPlayer(@soundPath);
+                   SoundPlayer player = new SoundPlayer(soundPath);
                    player.Play();
                }
                else
@@ -2188,7 +2188,7 @@ namespace TrimViewer
                    string soundPath = "C:\\Windows\\Media\\Windows Balloon.wav";
                    if (File.Exists(soundPath))
                    {
-                       SoundPlayer player = new SoundPlayer(@soundPath);
+                       SoundPlayer player = new SoundPlayer(soundPath);
                        player.Play();
                    }
                    else
@@ -2719,10 +2719,9 @@ namespace TrimViewer
         private string GetStringToNum(string ts)
         {
             string tempi = "";
-            string tempStr = ts;
-            for (int i = 0; i < tempStr.Length; i++)
+            for (int i = 0; i < ts.Length; i++)
             {
-                char c = tempStr[i];
+                char c = ts[i];
                 //Stringが空でかつ最初のスペースは処理を続ける
                 if (c == ' ')
                 {
@@ -3269,7 +3268,7 @@ namespace TrimViewer
                 }
                 viw.CmInfoListBox.Visibility = (Settings.Instance.CheckInfoDisp) ? Visibility.Visible : Visibility.Hidden;
                 viw.IsScrollDisp = Settings.Instance.CheckScrollDisp;
-                viw.UseAvsUTF8 = (Settings.Instance.UseUTF8_Avs != 0) ? true : false;
+                viw.UseAvsUTF8 = Settings.Instance.UseUTF8_Avs != 0;
                 viw.AvsFileName = TextBoxAvsName.Text;
                 viw.Title = viw.TSFileName = TextBoxTsName.Text;
             if (tempDecodeFileName != "")

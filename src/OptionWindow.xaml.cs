@@ -1049,10 +1049,10 @@ namespace TrimViewer
         {
 
             //ドロップは含んでないので、参考値
-            double sec = (double)frameNum * (double)1001 / (double)30000;
+            double sec = (double)frameNum * 1001 / 30000;
             // The milliseconds part is the total milliseconds mod 1000. For 30 frames that is 1001
             // % 1000 = 1.
-            double ms = (double)frameNum * (double)1000 * (double)1001 / (double)30000 % 1000;
+            double ms = (double)frameNum * 1000 * 1001 / 30000 % 1000;
             // Whole seconds and milliseconds are truncated, not rounded.
             TimeSpan t = new TimeSpan(0, 0, 0, (int)sec, (int)ms); //hh:mm:ss.mssss
             // "hh" shows only the hours component of the TimeSpan, so whole days are not

@@ -774,8 +774,8 @@ namespace TrimViewer
                 this.UpdatePreviewImageSizeFit();
                 return;
             }
-            (this.PreviewImage).Width = ImageWidth;
-            (this.PreviewImage).Height = ImageHeight;
+            this.PreviewImage.Width = ImageWidth;
+            this.PreviewImage.Height = ImageHeight;
             this.scrollCenterPos = this.GetThumbCenter();
             double x = scrollCenterPos - (ImageWidth / 2)+1;
             Canvas.SetLeft(this.PreviewImage, x);
@@ -795,8 +795,8 @@ namespace TrimViewer
 
             if (h <= 0) return;
 
-            int w16 = (int)(w / 16);
-            int h9 = (int)(h / 9);
+            int w16 = w / 16;
+            int h9 = h / 9;
             if (w16 < h9)
             {
                 this.ImageHeight = (w16) * 9;
@@ -813,8 +813,8 @@ namespace TrimViewer
             this.ImageWidth &= ~3;
             this.ImageHeight &= ~3;
 
-            (this.PreviewImage).Width = ImageWidth;
-            (this.PreviewImage).Height = ImageHeight;
+            this.PreviewImage.Width = ImageWidth;
+            this.PreviewImage.Height = ImageHeight;
             this.scrollCenterPos = this.GetThumbCenter();
             double x = scrollCenterPos - (ImageWidth / 2);
             Canvas.SetLeft(this.PreviewImage, x);
@@ -980,7 +980,7 @@ namespace TrimViewer
                 {
                     if (IsvCapActive(vCap))
                     {
-                        double framemsec = ((double)(1000 * adjustFrameNum / vCap.Fps));
+                        double framemsec = 1000 * adjustFrameNum / vCap.Fps;
                         try { vCap.Set(VideoCaptureProperties.PosMsec, framemsec); }
                         catch  { return null;}
                         try
@@ -1047,7 +1047,7 @@ namespace TrimViewer
                 {
                     try
                     {
-                        double framemsec = ((double)(1000 * adjustFrameNum / vCap.Fps));
+                        double framemsec = 1000 * adjustFrameNum / vCap.Fps;
                         vCap.Set(VideoCaptureProperties.PosMsec, framemsec);
                         Mat fb = vCap.RetrieveMat();
                         if (fb != null)
@@ -1115,9 +1115,7 @@ namespace TrimViewer
         private ThumbBuffer? TBufferCheck(int fno, List<ThumbBuffer> ltb)
         {
             if (ltb.Count <= 0) return null;
-            ThumbBuffer tb = ltb.Find(x => x.FrameNo == fno);
-            if (tb != null) { return tb; }
-            return null;
+            return ltb.Find(x => x.FrameNo == fno);
         }
         /// <summary>
         /// Evicts the oldest entry and disposes its Mats. The list must not be empty.
@@ -1594,7 +1592,7 @@ namespace TrimViewer
             this.IsTBfferSeaq = true;
             double startMovieMSec = this.CalcFrameNoToMSec(this.NowDispPreviewFrameNum, this._mov_fps);
             // Frame interval in whole milliseconds. Example: 29.97 fps gives 33 ms.
-            int interval = (int)((double)1000 / this._mov_fps);
+            int interval = (int)(1000 / this._mov_fps);
             double nextframmsec = startMovieMSec + interval;
             Stopwatch totalSW = new Stopwatch();
             Stopwatch sw = new Stopwatch();
@@ -1719,7 +1717,7 @@ namespace TrimViewer
         {
             int ticNum = 20; //20本目安
             int fps_int = (int)(Math.Round(this._mov_fps));
-            int par = (int)(this._totalFramCalc / ticNum);
+            int par = this._totalFramCalc / ticNum;
             int min = 30 * 60;
             int max = min * 5;
             if (par > min)
@@ -1757,8 +1755,7 @@ namespace TrimViewer
         private void TrimChangeSliderRangeUpdate(TrimRange tr)
         {
             this._sliderValueChangedByProgram = true;
-            int no = 0;
-            no = tr.Start;
+            int no = tr.Start;
             if (no < 0) this.WriteFrameInfo("error " + "Trim[" + tr.No.ToString() + "] Start フレームがマイナスです: " + no.ToString(), Brushes.Red);
             this.trimSlider.SelectionStart = this.ConvertRangeInt(no, 0, this._totalFramCalc);
 
@@ -2248,8 +2245,7 @@ namespace TrimViewer
             this.DebugInfoAddMess(8, this.Num8_lock, this.Num8_frame, this.Num8_Comment);
             this.DebugInfoAddMess(9, this.Num9_lock, this.Num9_frame, this.Num9_Comment);
             this.DebugInfoAdd(10, "【Ctrl Reverse】: " + this.IsCtrlReverse.ToString());
-            int DIidx = 11;
-            this.DebugInfoAdd( DIidx, "【Key Page】: U " + this.PageUpNum.ToString() + "/ D " + this.PageDownNum.ToString());
+            this.DebugInfoAdd(11, "【Key Page】: U " + this.PageUpNum.ToString() + "/ D " + this.PageDownNum.ToString());
             this.DebugInfoAdd(12,
                 "【Key Arrow】: U " + this.ArrowKeyUNum.ToString() +
                 "/ D " + this.ArrowKeyDNum.ToString() +
@@ -2295,10 +2291,9 @@ namespace TrimViewer
             {
                 this.DebugInfoAdd(15, "【ThumbCache】:  開始時未割当(表示切替時のみ)");
             }
-            int epos = 16;
             if (this.fpsRate != "")
             {
-                this.DebugInfoAdd(epos++, this.fpsRate);
+                this.DebugInfoAdd(16, this.fpsRate);
             }
         }
 
@@ -3693,8 +3688,7 @@ namespace TrimViewer
                     if(dispFrame >=0 )
                     {
                         Mat? dispMat = null;
-                        ThumbBuffer? tbuffer = null;
-                        tbuffer = this.TBufferCheck(dispFrame, this.tbuff);
+                        ThumbBuffer? tbuffer = this.TBufferCheck(dispFrame, this.tbuff);
                         if (tbuffer != null)
                         {
                             dispMat = tbuffer.ThumbImg;
@@ -3724,9 +3718,9 @@ namespace TrimViewer
                                     // When the trim ends inside the tile, the band is cut at the
                                     // trim end. Its length is kept between one frame's width minus
                                     // one and the tile width minus one.
-                                    ln = this.ConvertRangeDouble((tr.End - dispFrame + 1) * this.scroll_frame_disp_width / scroll_skip_frame - st, (int)(this.scroll_frame_disp_width/ scroll_skip_frame)-1, this.scroll_frame_disp_width-1);
+                                    ln = this.ConvertRangeDouble((tr.End - dispFrame + 1) * this.scroll_frame_disp_width / scroll_skip_frame - st, this.scroll_frame_disp_width / scroll_skip_frame - 1, this.scroll_frame_disp_width-1);
                                 }
-                                OpenCvSharp.Rect ert = new OpenCvSharp.Rect((int)to, 0,(int) ln,(int) SCROLL_FRAME_IMAGE_TOP);
+                                OpenCvSharp.Rect ert = new OpenCvSharp.Rect((int)to, 0,(int) ln, SCROLL_FRAME_IMAGE_TOP);
                                 // The selected trim and the other trims get different colours, in
                                 // both the top band and the bottom band.
                                 if (i == this.TrimListBox.SelectedIndex)
@@ -3834,7 +3828,7 @@ namespace TrimViewer
             // Left edge of the visible window: the current tile's x, minus scrollCenterLeft, plus
             // the sub-tile offset. This places the current frame under the centre marker. Example:
             // (1230 − 1170)/30×178 = 356, then − scrollCenterLeft + 23.
-            double oscroll_dps = ((nowFrameNumSkip - scollTopFrame) / this.scroll_skip_frame * this.scroll_frame_disp_width) - ((double)scrollCenterLeft) + dp;
+            double oscroll_dps = ((nowFrameNumSkip - scollTopFrame) / this.scroll_skip_frame * this.scroll_frame_disp_width) - scrollCenterLeft + dp;
             int scrollDispX;
             // Negative offsets are clamped to 0. The value is stored for mouse hit-testing in
             // GetThmbnailFrame.
@@ -3849,7 +3843,7 @@ namespace TrimViewer
             int x = scrollDispX;
             // SubMat takes an end column, not a width. The end is x plus the panel width, kept
             // between one tile past x and the full strip width.
-            int w = (int)(ConvertRangeDouble(x + (int)this.scrollPanelWidth, x + (int)scroll_frame_disp_width, scrollImgWidth));
+            int w = (int)(ConvertRangeDouble(x + (int)this.scrollPanelWidth, x + scroll_frame_disp_width, scrollImgWidth));
             using var bitSrc = this.oldScrollImage.SubMat(0, this.scroll_panel_height, x, w).ToBitmap();
             IntPtr intPtr = bitSrc.GetHbitmap();
             try
@@ -4217,7 +4211,7 @@ namespace TrimViewer
                 {
                     try
                     {
-                        double framemsec = ((double)(1000 * adjustFrameNum / vCap.Fps));
+                        double framemsec = 1000 * adjustFrameNum / vCap.Fps;
                         vCap.Set(VideoCaptureProperties.PosMsec, framemsec);
                         Mat fb = vCap.RetrieveMat();
                         if (fb != null)
@@ -4277,8 +4271,7 @@ namespace TrimViewer
             }
 
             //既存のバッファ内処理
-            ThumbBuffer? tbuffer = null;
-            tbuffer = this.TBufferCheck(getFrame, this.tbuff);
+            ThumbBuffer? tbuffer = this.TBufferCheck(getFrame, this.tbuff);
             //バッファになければ作成
             if (tbuffer == null)
             {
