@@ -1339,7 +1339,7 @@ namespace TrimViewer
                     labelTsTest.Content = labelTsTest.Content + "\r\n";
                 }
                 // Scanning starts from frameNo, the current provisional end, and walks backward.
-                int newEndFrameNo = await CheckLastFrameSync(filename, frameNo,true);
+                int newEndFrameNo = await CheckLastFrameAsync(filename, frameNo,true);
                 if (newEndFrameNo >= 0)
                 {
                     if (newEndFrameNo != frameNo)
@@ -1621,7 +1621,7 @@ namespace TrimViewer
         /// <summary>
         /// Builds the file summary on a worker thread.
         /// </summary>
-        async Task<string> GetTsInfoSync(string TSFileName)
+        async Task<string> GetTsInfoAsync(string TSFileName)
         {
             return await Task.Run(() =>
             {
@@ -1660,7 +1660,7 @@ namespace TrimViewer
         /// is clamped to 0..FrameCount-1-EndSafeMargin. On any failure an empty Mat comes back,
         /// never null, and the caller disposes it.
         /// </summary>
-        async Task<OpenCvSharp.Mat> MatReadFrameNoSync(string TSFileName , int ThumbWidth, int ThumbHeight, int TrimTopNum)
+        async Task<OpenCvSharp.Mat> MatReadFrameNoAsync(string TSFileName , int ThumbWidth, int ThumbHeight, int TrimTopNum)
         {
             return await Task.Run(() =>
             {
@@ -1704,7 +1704,7 @@ namespace TrimViewer
         /// Seeks one frame for the speed test. The target is clamped to 0..FrameCount-61 so the
         /// tail is never touched. The returned Mat belongs to the caller.
         /// </summary>
-        async Task<OpenCvSharp.Mat> GetTestAccessSync(OpenCvSharp.VideoCapture vCap, int FrameNum)
+        async Task<OpenCvSharp.Mat> GetTestAccessAsync(OpenCvSharp.VideoCapture vCap, int FrameNum)
         {
             return await Task.Run(() =>
             {
@@ -1733,7 +1733,7 @@ namespace TrimViewer
         /// Same as the access read but without the upper clamp. The end-frame scan needs to reach
         /// the very last frames.
         /// </summary>
-        async Task<OpenCvSharp.Mat> GetTestLastFrameSync(OpenCvSharp.VideoCapture vCap, int FrameNum)
+        async Task<OpenCvSharp.Mat> GetTestLastFrameAsync(OpenCvSharp.VideoCapture vCap, int FrameNum)
         {
             return await Task.Run(() =>
             {
@@ -1815,7 +1815,7 @@ namespace TrimViewer
 
             try
             {
-                var m = await MatReadFrameNoSync(thumb_filename, tw, th, TrimTopNum);
+                var m = await MatReadFrameNoAsync(thumb_filename, tw, th, TrimTopNum);
 
                 if (m == null || m.Empty())
                 {
@@ -1917,7 +1917,7 @@ namespace TrimViewer
             int th = 88;
             try
             {
-                var m = await MatReadFrameNoSync(thumb_filename, tw, th, frameNo);
+                var m = await MatReadFrameNoAsync(thumb_filename, tw, th, frameNo);
 
                 if (m == null || m.Empty())
                 {
@@ -2017,7 +2017,7 @@ namespace TrimViewer
                     {
                         frame = r.Next(addframe + (totalFrameCount / 2), totalFrameCount - 60);
                     }
-                    OpenCvSharp.Mat tempm = await GetTestAccessSync(vCapture, frame);
+                    OpenCvSharp.Mat tempm = await GetTestAccessAsync(vCapture, frame);
 
                     if (tempm != null)
                     {
@@ -2103,7 +2103,7 @@ namespace TrimViewer
             {
                 if (File.Exists(tempDecodeFileName))
                 {
-                    TS_Info.Text = "【一時ファイルを優先読み込みします】\n" + await GetTsInfoSync(tempDecodeFileName);
+                    TS_Info.Text = "【一時ファイルを優先読み込みします】\n" + await GetTsInfoAsync(tempDecodeFileName);
                     UpdateThumbWithAccessTestAndNewTrimCheck(true, isNewTrimCheck);
                     BtnOpenViewerWindow.IsEnabled = true;
                     return;
@@ -2115,7 +2115,7 @@ namespace TrimViewer
                 }
             }
             TS_Info.Text = "[Read TS Info: "+tsFilename+"]\r\nWait... \r\n";
-            TS_Info.Text = await GetTsInfoSync(tsFilename);
+            TS_Info.Text = await GetTsInfoAsync(tsFilename);
             UpdateThumbWithAccessTestAndNewTrimCheck(Settings.Instance.IsTSAccessTest, isNewTrimCheck);
             BtnOpenViewerWindow.IsEnabled = true;
         }
@@ -2622,8 +2622,8 @@ namespace TrimViewer
                 return;
             }
 
-            string tsFileName = TextBoxAvsName.Text;
-            if (tsFileName.Length <= 0)
+            string avsFileName = TextBoxAvsName.Text;
+            if (avsFileName.Length <= 0)
             {
                 WriteLog("path not found");
                 SoundPlayErrorAsync();
@@ -2632,7 +2632,7 @@ namespace TrimViewer
             try
             {
                 string bakFname = "";
-                if (Directory.Exists(Path.GetDirectoryName(tsFileName)) == false)
+                if (Directory.Exists(Path.GetDirectoryName(avsFileName)) == false)
                 {
                     WriteLog("directory not found");
                     SoundPlayErrorAsync();
@@ -2640,14 +2640,14 @@ namespace TrimViewer
                 else
                 {
                     SoundPlayAsteriskAsync();
-                    if (File.Exists(tsFileName))
+                    if (File.Exists(avsFileName))
                     {
                         bakFname = TextBoxAvsName.Text + ".bak";
                         if (File.Exists(bakFname))
                         {
                             File.Delete(bakFname);
                         }
-                        File.Move(tsFileName, bakFname);
+                        File.Move(avsFileName, bakFname);
                     }
                     string codeAvsStr = "Shift_JIS";
                     if (Settings.Instance.UseUTF8_Avs != 0)
@@ -2655,18 +2655,18 @@ namespace TrimViewer
                         codeAvsStr = "utf-8";
                     }
                     Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-                    using (StreamWriter sw = new StreamWriter(tsFileName, false, Encoding.GetEncoding(codeAvsStr)))
+                    using (StreamWriter sw = new StreamWriter(avsFileName, false, Encoding.GetEncoding(codeAvsStr)))
                     {
                         sw.Write(TextBoxTrimAvs.Text);
                         sw.Close();
                     }
                     if (bakFname != "")
                     {
-                        WriteLog("save: " + tsFileName + "/旧ファイルは.bakに");
+                        WriteLog("save: " + avsFileName + "/旧ファイルは.bakに");
                     }
                     else
                     {
-                        WriteLog("save: " + tsFileName);
+                        WriteLog("save: " + avsFileName);
                     }
                     // Saved ranges become the new baseline: InitStart and InitEnd take the saved
                     // values.
@@ -2686,7 +2686,7 @@ namespace TrimViewer
             }
             catch
             {
-                WriteLog("save error: " + tsFileName);
+                WriteLog("save error: " + avsFileName);
                 SoundPlayErrorAsync();
             }
             TrimAvsMoveTo();
@@ -2747,7 +2747,7 @@ namespace TrimViewer
         /// Runs the end-frame scan over the whole file, then shows the frame it found as the
         /// thumbnail.
         /// </summary>
-        private async void CallGetLastFrameSync(string filename)
+        private async void CallGetLastFrameAsync(string filename)
         {
             if (TextBoxTsName.Text == null)
             {
@@ -2771,7 +2771,7 @@ namespace TrimViewer
                 return;
             }
             labelTsTest.Content = "";
-            int lastFrame = await CheckLastFrameSync(filename, 0,true);
+            int lastFrame = await CheckLastFrameAsync(filename, 0,true);
             if ( lastFrame >= 0)
             {
                 UpdateThumbFrameNo(lastFrame);
@@ -2785,7 +2785,7 @@ namespace TrimViewer
         /// and -2 when the viewer window opened during the scan. Callers treat any negative value
         /// as "keep the current end".
         /// </summary>
-        private async Task<int> CheckLastFrameSync(string thumb_filename, int startflame,bool isDisp)
+        private async Task<int> CheckLastFrameAsync(string thumb_filename, int startflame,bool isDisp)
         {
             if (isDisp)
             {
@@ -2809,7 +2809,7 @@ namespace TrimViewer
                                 labelTsTest.Content = labelTsTest.Content + "\r\nキャンセル: Viewer起動";
                                 return -2;
                             }
-                        OpenCvSharp.Mat temp1m = await GetTestLastFrameSync(vCapture, 150);
+                        OpenCvSharp.Mat temp1m = await GetTestLastFrameAsync(vCapture, 150);
                             if (temp1m == null || temp1m.Empty())
                             {
                             WriteLog("フレームの事前取得中にエラーが発生しました");
@@ -2825,7 +2825,7 @@ namespace TrimViewer
                         }
                             temp1m.Dispose();  //適時破棄して不要なメモリを保持しない
                                                //>２回目
-                        temp1m = await GetTestLastFrameSync(vCapture, 300);
+                        temp1m = await GetTestLastFrameAsync(vCapture, 300);
                         if (temp1m == null || temp1m.Empty())
                             {
                             WriteLog("フレームの事前取得中にエラーが発生しました");
@@ -2870,7 +2870,7 @@ namespace TrimViewer
                                     "\r\nmsec: " + msw.ElapsedMilliseconds.ToString();
                                 }
 
-                                OpenCvSharp.Mat tempm = await GetTestLastFrameSync(vCapture, totalframe - i);
+                                OpenCvSharp.Mat tempm = await GetTestLastFrameAsync(vCapture, totalframe - i);
                             if (tempm == null)
                             {
                                 if (msw.ElapsedMilliseconds > 8000)
@@ -2933,7 +2933,7 @@ namespace TrimViewer
         private async void BtnTotalFrameCheck_Click(object sender, RoutedEventArgs e)
         {
             BtnOpenViewerWindow.IsEnabled = false;
-            CallGetLastFrameSync(TextBoxTsName.Text);
+            CallGetLastFrameAsync(TextBoxTsName.Text);
             await Task.Delay(4000);
             BtnOpenViewerWindow.IsEnabled = true;
         }

@@ -63,12 +63,12 @@ namespace TrimViewer
                 try
                 {
 
-                    string ErrSoundPass = "C:\\Windows\\Media\\Windows Balloon.wav";
+                    string ErrSoundPath = "C:\\Windows\\Media\\Windows Balloon.wav";
                     // Falls back to the system exclamation sound when the wave file does not
                     // exist.
-                    if (System.IO.File.Exists(ErrSoundPass))
+                    if (System.IO.File.Exists(ErrSoundPath))
                     {
-                        new System.Media.SoundPlayer(ErrSoundPass).Play();
+                        new System.Media.SoundPlayer(ErrSoundPath).Play();
                     }
                     else
                     {

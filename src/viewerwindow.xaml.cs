@@ -1108,7 +1108,7 @@ namespace TrimViewer
         /// <summary>
         /// True when the last preview move went forward.
         /// </summary>
-        private bool IsTBfferSeaq = true;
+        private bool IsTBufferForward = true;
         /// <summary>
         /// Linear search by frame number. Returns null when the frame is absent.
         /// </summary>
@@ -1120,7 +1120,7 @@ namespace TrimViewer
         /// <summary>
         /// Evicts the oldest entry and disposes its Mats. The list must not be empty.
         /// </summary>
-        private void TBufferRemoveOne(List<ThumbBuffer> ltb, bool IsTBfferSeaq)
+        private void TBufferRemoveOne(List<ThumbBuffer> ltb, bool IsTBufferForward)
         {
             ThumbBuffer tbuff = ltb[0];
             
@@ -1134,7 +1134,7 @@ namespace TrimViewer
         /// frames on the strip grid are kept. Example: step 30 keeps frame 60 but not 61. At the
         /// limit the oldest entry goes first, so the count never exceeds buff_max.
         /// </summary>
-        private void TBufferPreviewAdd(int dispFrameNo, Mat orgMat, List<ThumbBuffer> ltb, bool IsTBffSeaq, double _fps, uint buff_max, int thumb_w, int thumb_h)
+        private void TBufferPreviewAdd(int dispFrameNo, Mat orgMat, List<ThumbBuffer> ltb, bool IsTBufferForward, double _fps, uint buff_max, int thumb_w, int thumb_h)
         {
             if (orgMat == null) return;
             if (orgMat.Empty()) return;
@@ -1149,7 +1149,7 @@ namespace TrimViewer
 
             if (ltb.Count >= buff_max)
             {
-                TBufferRemoveOne(ltb, IsTBffSeaq);
+                TBufferRemoveOne(ltb, IsTBufferForward);
             }
             
             String timeStrings = this.GetFrameToTimeSpanString(dispFrameNo,_fps);
@@ -1170,11 +1170,11 @@ namespace TrimViewer
         /// Takes ownership of thumbMat without a duplicate check. Callers look the frame up with
         /// TBufferCheck first.
         /// </summary>
-        private ThumbBuffer TBufferThumbAdd(int dispFrameNo, Mat thumbMat, List<ThumbBuffer> ltb, bool IsTBffSeaq, double _fps, uint buff_max)
+        private ThumbBuffer TBufferThumbAdd(int dispFrameNo, Mat thumbMat, List<ThumbBuffer> ltb, bool IsTBufferForward, double _fps, uint buff_max)
         {
             if (ltb.Count > 0 && ltb.Count >= buff_max)
             {
-                TBufferRemoveOne(ltb, IsTBffSeaq);
+                TBufferRemoveOne(ltb, IsTBufferForward);
             }
             String timeStrings = this.GetFrameToTimeSpanString(dispFrameNo, _fps);
             ThumbBuffer tbuffer = new ThumbBuffer();
@@ -1222,7 +1222,7 @@ namespace TrimViewer
             // it, so they do not seek the capture while this fetch is in flight.
             this.NowSetPreviewDraw = true;
             // True when the preview moves to a later frame than the one shown.
-            this.IsTBfferSeaq = this.NowDispPreviewFrameNum < dispFrameNo;
+            this.IsTBufferForward = this.NowDispPreviewFrameNum < dispFrameNo;
             bool isFrameGet = false;
             try
             {
@@ -1301,7 +1301,7 @@ namespace TrimViewer
                             // the cache that the scroll strip and the near panel read from.
                             if (this.ThumbBufferMax != 0)
                             {
-                                this.TBufferPreviewAdd(dispFrameNo, framebuf, this.tbuff, this.IsTBfferSeaq, this._mov_fps, this.ThumbBufferMax, this.scroll_frame_image_width, this.scroll_frame_image_height);
+                                this.TBufferPreviewAdd(dispFrameNo, framebuf, this.tbuff, this.IsTBufferForward, this._mov_fps, this.ThumbBufferMax, this.scroll_frame_image_width, this.scroll_frame_image_height);
                             }
                         }
                     }
@@ -1569,7 +1569,7 @@ namespace TrimViewer
                     // and empty Mats.
                     if (this.ThumbBufferMax != 0)
                     {
-                        this.TBufferPreviewAdd(dispFrameNo, framebuf, this.tbuff, this.IsTBfferSeaq, this._mov_fps, this.ThumbBufferMax, this.scroll_frame_image_width, this.scroll_frame_image_height);
+                        this.TBufferPreviewAdd(dispFrameNo, framebuf, this.tbuff, this.IsTBufferForward, this._mov_fps, this.ThumbBufferMax, this.scroll_frame_image_width, this.scroll_frame_image_height);
                     }
                 }
             }
@@ -1589,7 +1589,7 @@ namespace TrimViewer
             this.TrimListBox.IsEnabled = false;
             this._timer.Start();
             this.WriteFrameInfo("Play Pos:" + GetFrameToTimeSpanString(this.NowDispPreviewFrameNum, this._mov_fps), Brushes.Black);
-            this.IsTBfferSeaq = true;
+            this.IsTBufferForward = true;
             double startMovieMSec = this.CalcFrameNoToMSec(this.NowDispPreviewFrameNum, this._mov_fps);
             // Frame interval in whole milliseconds. Example: 29.97 fps gives 33 ms.
             int interval = (int)(1000 / this._mov_fps);
@@ -1694,7 +1694,7 @@ namespace TrimViewer
         {
             this.PreviewStartPauseThumb();
         }
-        private async void PreviewJumpSync(int nextframe)
+        private async void PreviewJumpAsync(int nextframe)
         {
             if (nextframe == this.NowDispPreviewFrameNum) return;
             if (!IsvCapActive(this.vCapture)) return;
@@ -2423,7 +2423,7 @@ namespace TrimViewer
             
             await this.DrawPreviewAsync(this.NowDispPreviewFrameNum + nextFrame);
             move_frame = this.NowDispPreviewFrameNum - move_frame;
-            int ms  = Math.Abs(move_frame);
+            int abs_move_frame  = Math.Abs(move_frame);
             if (move_frame == 0)
             {
                 if (this.NowDispPreviewFrameNum == 0)
@@ -2441,16 +2441,16 @@ namespace TrimViewer
             String strTime = "";
             // The reported time assumes 30 fps, so a 2700-frame move is reported as one minute
             // thirty seconds.
-            if (ms > 30)
+            if (abs_move_frame > 30)
             {
                 strTime = "/ 約 ";
                 // The sign comes from the requested step, not from the actual move.
                 if (nextFrame < 0) strTime += "-";
-                int fm = ms;
-                if (ms > 30 * 60)
+                int fm = abs_move_frame;
+                if (abs_move_frame > 30 * 60)
                 {
-                    strTime += (ms / (30 * 60)).ToString("#,0") + "分 ";
-                    fm = ms % (30 * 60);
+                    strTime += (abs_move_frame / (30 * 60)).ToString("#,0") + "分 ";
+                    fm = abs_move_frame % (30 * 60);
                 }
                 strTime += (fm / 30).ToString() + "秒";
             }
@@ -3465,7 +3465,7 @@ namespace TrimViewer
                     }
                     else
                     {
-                        this.PreviewJumpSync(0);
+                        this.PreviewJumpAsync(0);
                         this.WriteFrameInfo("開始フレームへ移動", Brushes.Black);
                     }
                     break;
@@ -3477,7 +3477,7 @@ namespace TrimViewer
                     else
                     {
                         // The last frame known to decode, which a failed fetch may have lowered.
-                        this.PreviewJumpSync(this._jumpFramEnd);
+                        this.PreviewJumpAsync(this._jumpFramEnd);
                         this.WriteFrameInfo("終端へ移動(エラーフレーム除く): " + this._jumpFramEnd.ToString(), Brushes.Black);
                     }
                     break;
@@ -3781,7 +3781,7 @@ namespace TrimViewer
                             // holds entries, and is disposed otherwise.
                             if (this.tbuff.Count != 0)
                             {
-                                tbuffer = this.TBufferThumbAdd(dispFrame, newMat, this.tbuff, this.IsTBfferSeaq, this._mov_fps, this.ThumbBufferMax);
+                                tbuffer = this.TBufferThumbAdd(dispFrame, newMat, this.tbuff, this.IsTBufferForward, this._mov_fps, this.ThumbBufferMax);
                                 switch (ThumbTimeMode)
                                 {
                                     case 1:
@@ -3807,7 +3807,7 @@ namespace TrimViewer
                             Mat newMat = this.GetFrameToThumb(dispFrame, this.vCapture, this.scroll_frame_image_width, this.scroll_frame_image_height, rc, this.oldScrollImage, IsBeep);
                             if (this.tbuff.Count != 0)
                             {
-                                tbuffer = this.TBufferThumbAdd(dispFrame, newMat, this.tbuff, this.IsTBfferSeaq, this._mov_fps, this.ThumbBufferMax);
+                                tbuffer = this.TBufferThumbAdd(dispFrame, newMat, this.tbuff, this.IsTBufferForward, this._mov_fps, this.ThumbBufferMax);
                             }
                             else newMat?.Dispose();
                         }
@@ -4281,7 +4281,7 @@ namespace TrimViewer
                     NearFrame.Source = null;
                     return;
                 }
-                tbuffer = this.TBufferThumbAdd(getFrame, dmat, this.tbuff, this.IsTBfferSeaq, this._mov_fps, this.ThumbBufferMax);
+                tbuffer = this.TBufferThumbAdd(getFrame, dmat, this.tbuff, this.IsTBufferForward, this._mov_fps, this.ThumbBufferMax);
             }
             else
             {
