@@ -166,14 +166,14 @@ namespace TrimViewer
             string configFilename = Settings.GetConfigFilePath();
 
             // 通知ファイルのパスを生成、表示
-            string configNoticeFulePath = Regex.Replace(Process.GetCurrentProcess().MainModule.FileName, ".exe", ".notice", RegexOptions.IgnoreCase);
+            string configNoticeFilePath = Regex.Replace(Process.GetCurrentProcess().MainModule.FileName, ".exe", ".notice", RegexOptions.IgnoreCase);
             // An optional ".notice" file next to the executable is shown in the log pane at start.
             // Read errors are ignored.
-            if (File.Exists(configNoticeFulePath))
+            if (File.Exists(configNoticeFilePath))
             {
                 try
                 {
-                    using (StreamReader sr = new StreamReader(configNoticeFulePath))
+                    using (StreamReader sr = new StreamReader(configNoticeFilePath))
                     {
                         string textstr = sr.ReadToEnd();
                         TextBoxLog.Text = textstr;
@@ -508,7 +508,7 @@ namespace TrimViewer
         /// becomes "0". The caret keeps its distance from the right end, so typing in the middle
         /// does not jump.
         /// </summary>
-        private void TextBoxNumericInputTextChageProc(object sender, TextChangedEventArgs e)
+        private void TextBoxNumericInputTextChangeProc(object sender, TextChangedEventArgs e)
         {
             if (sender is TextBox == false)
             {
@@ -545,7 +545,7 @@ namespace TrimViewer
 
         private void TextBoxBiasNum_TextChanged(object sender, TextChangedEventArgs e)
         {
-            TextBoxNumericInputTextChageProc(sender, e);
+            TextBoxNumericInputTextChangeProc(sender, e);
         }
         #endregion
 
@@ -2146,7 +2146,7 @@ namespace TrimViewer
             {
                 return;
             }
-            if (IsViewerWindowOpend)
+            if (IsViewerWindowOpened)
             {
                 return;
             }
@@ -2177,7 +2177,7 @@ namespace TrimViewer
             {
                 return;
             }
-            if (IsViewerWindowOpend)
+            if (IsViewerWindowOpened)
             {
                 return;
             }
@@ -2456,7 +2456,7 @@ namespace TrimViewer
             }
 
             // エンコード用フォルダへの移動 move
-            string tsNmae = TextBoxTsName.Text;
+            string tsName = TextBoxTsName.Text;
             if (Settings.Instance.IsTsMove)
             {
                 try
@@ -2475,10 +2475,10 @@ namespace TrimViewer
                             //ts loadファイル移動
                             try
                             {
-                                if (File.Exists(tsNmae))
+                                if (File.Exists(tsName))
                                 {
-                                    string tsPath = Path.Combine(move_path, Path.GetFileName(tsNmae));
-                                    string tsFullPath = Path.GetFullPath(tsNmae);
+                                    string tsPath = Path.Combine(move_path, Path.GetFileName(tsName));
+                                    string tsFullPath = Path.GetFullPath(tsName);
                                     // Comparing full paths skips a move when the file already sits
                                     // in the target folder.
                                     if (tsFullPath != tsPath)
@@ -2548,7 +2548,7 @@ namespace TrimViewer
                                 //確認エラーファイル errファイル /  エラー発生時の他処理につかう
                                 try
                                 {
-                                    string errPath = tsNmae + ".err";
+                                    string errPath = tsName + ".err";
                                     if (File.Exists(errPath))
                                     {
                                         string errFilePath = Path.Combine(move_path, Path.GetFileName(errPath));
@@ -2567,7 +2567,7 @@ namespace TrimViewer
                                 //確認コメントファイル program.txt //再エンコード時に必要になる
                                 try
                                 {
-                                    string programPath = tsNmae + ".program.txt";
+                                    string programPath = tsName + ".program.txt";
                                     if (File.Exists(programPath))
                                     {
                                         string programFilePath = Path.Combine(move_path, Path.GetFileName(programPath));
@@ -2595,7 +2595,7 @@ namespace TrimViewer
             }
             if (moveText != "")
             {
-                moveText = "AvsSave[Move]: " + moveText + ">> [" + tsNmae + "]";
+                moveText = "AvsSave[Move]: " + moveText + ">> [" + tsName + "]";
                 WriteLog(moveText);
                 Focus();
                 Activate();
@@ -2710,7 +2710,7 @@ namespace TrimViewer
         }
         #endregion
 
-        #region Get Integer value from strnig
+        #region Get Integer value from string
         /// <summary>
         /// 文字列先頭の数字部分を取り出す
         /// </summary>
@@ -2785,7 +2785,7 @@ namespace TrimViewer
         /// and -2 when the viewer window opened during the scan. Callers treat any negative value
         /// as "keep the current end".
         /// </summary>
-        private async Task<int> CheckLastFrameAsync(string thumb_filename, int startflame,bool isDisp)
+        private async Task<int> CheckLastFrameAsync(string thumb_filename, int startFrame,bool isDisp)
         {
             if (isDisp)
             {
@@ -2803,7 +2803,7 @@ namespace TrimViewer
                         {
                             // 100では足りないのが居た半減位で死ぬのが結構居る　150は見るならは大丈夫っぽい
                             //>１回目
-                            if (IsViewerWindowOpend)
+                            if (IsViewerWindowOpened)
                             {
                                 WriteLog("終端フレームスキャンを中断: ViewerWindowが開かれました");
                                 labelTsTest.Content = labelTsTest.Content + "\r\nキャンセル: Viewer起動";
@@ -2842,13 +2842,13 @@ namespace TrimViewer
                         }
                         temp1m.Dispose();
 
-                        // The scan starts at FrameCount - 1 - EndSafeMargin, or at startflame when
+                        // The scan starts at FrameCount - 1 - EndSafeMargin, or at startFrame when
                         // that lies inside the file. For example, 54000 frames with a margin of 10
                         // starts at 53989, and the 120-step loop tries frames down to 53870.
                         int totalframe = vCapture.FrameCount - 1 - Settings.Instance.EndSafeMargin;
-                        if (startflame > 0 && startflame < totalframe)
+                        if (startFrame > 0 && startFrame < totalframe)
                         {
-                            totalframe = startflame;
+                            totalframe = startFrame;
                         }
                         // At most 120 frames are tried. A null or empty frame moves on to the
                         // previous frame until 8 s in total have passed. The first frame that
@@ -2858,7 +2858,7 @@ namespace TrimViewer
                                 // Checked on every step because the viewer shares the capture work
                                 // and the UI thread. Opening it ends the scan with -2 so the two
                                 // readers do not compete.
-                                if (IsViewerWindowOpend)
+                                if (IsViewerWindowOpened)
                                 {
                                     WriteLog("終端フレームスキャンを中断: ViewerWindowが開かれました");
                                     labelTsTest.Content = labelTsTest.Content + "\r\nキャンセル: Viewer起動";
@@ -2946,22 +2946,22 @@ namespace TrimViewer
         /// is 4500. Start and InitStart both get 120, End and InitEnd both get 4500. It returns
         /// null if either number is missing, and the caller then stops parsing.
         /// </summary>
-        private TrimRange MakeTrimRrangeFromString(int trimnum, string ts)
+        private TrimRange MakeTrimRangeFromString(int trimnum, string ts)
         {
             //Textを受けてTrim(##,##)の範囲を返す
             TrimRange data = new TrimRange();
             data.No = trimnum;
 
             //###を取得して入れる
-            string repitition = GetStringToNum(ts);
+            string numText = GetStringToNum(ts);
             int tempi;
-            if (!int.TryParse(repitition.Trim(), out tempi))
+            if (!int.TryParse(numText.Trim(), out tempi))
             {
-                WriteLog("Trim開始情報が正常に読み込めませんでした: " + repitition);
+                WriteLog("Trim開始情報が正常に読み込めませんでした: " + numText);
                 return null;
             }
             data.Start = data.InitStart = tempi;
-            int startPos = repitition.Length;
+            int startPos = numText.Length;
 
             //( , を消す)
             string pushData = ts.Substring(startPos, ts.Length - startPos);
@@ -2978,10 +2978,10 @@ namespace TrimViewer
             }
             pushData = pushData.Substring(ssPos, pushData.Length - ssPos);
             //$$$を取得して入れる
-            repitition = GetStringToNum(pushData);
-            if (!int.TryParse(repitition.Trim(), out tempi))
+            numText = GetStringToNum(pushData);
+            if (!int.TryParse(numText.Trim(), out tempi))
             {
-                WriteLog("Trim終了情報が正常に読み込めませんでした: " + repitition);
+                WriteLog("Trim終了情報が正常に読み込めませんでした: " + numText);
                 return null;
             }
             data.End = data.InitEnd = tempi;
@@ -2993,11 +2993,11 @@ namespace TrimViewer
         private int GetCmInfoStringToNum(string cs)
         {
                 //###を取得して入れて表示用Listに入れる
-            string repitition = GetStringToNum(cs);
+            string numText = GetStringToNum(cs);
             int tempi;
-            if (!int.TryParse(repitition.Trim(), out tempi))
+            if (!int.TryParse(numText.Trim(), out tempi))
             {
-                WriteLog("[CM解析結果 - 詳細]情報が正常に読み込めませんでした: " + repitition);
+                WriteLog("[CM解析結果 - 詳細]情報が正常に読み込めませんでした: " + numText);
                 return -1;
             }
 
@@ -3039,7 +3039,7 @@ namespace TrimViewer
                 //見つかったら抜き出し開始
                 tempWork = tempWork.Substring(keyWord + trimTxt.Length, tempWork.Length - (keyWord + trimTxt.Length));
 
-                TrimRange data = MakeTrimRrangeFromString(trimNum++, tempWork);
+                TrimRange data = MakeTrimRangeFromString(trimNum++, tempWork);
                 if (data == null)
                 {
                     break;
@@ -3077,14 +3077,14 @@ namespace TrimViewer
         }
         #endregion
         #region プレビューウィンドウの起動
-        bool IsViewerWindowOpend = false;
+        bool IsViewerWindowOpened = false;
         /// <summary>
-        /// IsViewerWindowOpend stays true for the whole modal viewer session. That mutes sounds and
+        /// IsViewerWindowOpened stays true for the whole modal viewer session. That mutes sounds and
         /// makes a running end-frame scan stop with -2.
         /// </summary>
         private void OpenViewerWindow()
         {
-            IsViewerWindowOpend = true;
+            IsViewerWindowOpened = true;
             bool isError = false;
             try
             {
@@ -3118,7 +3118,7 @@ namespace TrimViewer
                 CallViewerWindow();
                 System.GC.Collect();
             }
-            IsViewerWindowOpend = false;
+            IsViewerWindowOpened = false;
         }
 
         private void BtnOpenViewerWindow_Click(object sender, RoutedEventArgs e)
@@ -3608,7 +3608,7 @@ namespace TrimViewer
             optionWindow.OptionSetting.UseTempFileFlag = Settings.Instance.UseTempMode;
             optionWindow.OptionSetting.TSAccessTest = Settings.Instance.IsTSAccessTest;
             //エラーメッセージ表示
-            optionWindow.OptionSetting.ErrDialogDispDlag = Settings.Instance.IsErrCheck;
+            optionWindow.OptionSetting.ErrDialogDispFlag = Settings.Instance.IsErrCheck;
             //移動設定
             optionWindow.OptionSetting.IsTsMoveFlag = Settings.Instance.IsTsMove;
             optionWindow.OptionSetting.TsMoveDir = Settings.Instance.TsMovePath;
@@ -3706,7 +3706,7 @@ namespace TrimViewer
             Settings.Instance.UseTempMode = optionWindow.OptionSetting.UseTempFileFlag;
             Settings.Instance.IsTSAccessTest = optionWindow.OptionSetting.TSAccessTest;
             //エラーメッセージ表示
-            Settings.Instance.IsErrCheck = optionWindow.OptionSetting.ErrDialogDispDlag;
+            Settings.Instance.IsErrCheck = optionWindow.OptionSetting.ErrDialogDispFlag;
             //移動設定
             Settings.Instance.IsTsMove = optionWindow.OptionSetting.IsTsMoveFlag;
             Settings.Instance.TsMovePath = optionWindow.OptionSetting.TsMoveDir;

@@ -21,7 +21,7 @@ namespace TrimViewer {
         /// 　false : しない
         ///  true  : する
         /// </summary>
-        public bool ErrDialogDispDlag { get; set; }
+        public bool ErrDialogDispFlag { get; set; }
 
         #region 各種移動フォルダ
 
@@ -332,7 +332,7 @@ namespace TrimViewer {
             // assignments does not matter. Each line copies one value independently of the others.
             op.UseTempFileFlag      = this.UseTempFileFlag;     
             op.TSAccessTest         = this.TSAccessTest;    
-            op.ErrDialogDispDlag    = this.ErrDialogDispDlag;
+            op.ErrDialogDispFlag    = this.ErrDialogDispFlag;
             
             op.IsTsMoveFlag         = this.IsTsMoveFlag;    
             // Strings are copied by reference. This is sufficient because .NET strings are
@@ -471,7 +471,7 @@ namespace TrimViewer {
 
             if (this.UseTempFileFlag    != op.UseTempFileFlag)    { return false; }
             if (this.TSAccessTest       != op.TSAccessTest)       { return false; }
-            if (this.ErrDialogDispDlag  != op.ErrDialogDispDlag) { return false; }
+            if (this.ErrDialogDispFlag  != op.ErrDialogDispFlag) { return false; }
 
 
             if (this.IsTsMoveFlag       != op.IsTsMoveFlag)  { return false; }

@@ -124,7 +124,7 @@ namespace TrimViewer
             //メインのオプション
             CheckBoxMainUseTempFile.IsChecked = OptionSetting.UseTempFileFlag;
             CheckBoxTSAccessTest.IsChecked = OptionSetting.TSAccessTest;
-            CheckBoxErrDialog.IsChecked = OptionSetting.ErrDialogDispDlag;
+            CheckBoxErrDialog.IsChecked = OptionSetting.ErrDialogDispFlag;
 
             //移動オプション
             CheckBoxTsMove.IsChecked = OptionSetting.IsTsMoveFlag;
@@ -272,7 +272,7 @@ namespace TrimViewer
             OptionSetting.UseTempFileFlag = CheckBoxMainUseTempFile.IsChecked.Value;
             OptionSetting.TSAccessTest = CheckBoxTSAccessTest.IsChecked.Value;
 
-            OptionSetting.ErrDialogDispDlag = CheckBoxErrDialog.IsChecked.Value;
+            OptionSetting.ErrDialogDispFlag = CheckBoxErrDialog.IsChecked.Value;
 
             OptionSetting.IsTsMoveFlag = CheckBoxTsMove.IsChecked.Value;
             OptionSetting.TsMoveDir = TextBoxTsMoveDir.Text;
@@ -834,20 +834,20 @@ namespace TrimViewer
                 e.Handled = true;
                 return;
             }
-            string nomalInput;
+            string normalInput;
             //新規入力の場合
             if (nowFrame == 0)
             {
-                nomalInput = e.Text;
+                normalInput = e.Text;
             }
             //変更の場合
             else
             {
-                nomalInput = tb.Text + e.Text;
+                normalInput = tb.Text + e.Text;
             }
             // Handled is true, meaning the input is rejected, when the combined text has any
             // character outside digits, '.' and '-'.
-            e.Handled = regex.IsMatch(nomalInput);
+            e.Handled = regex.IsMatch(normalInput);
         }
 
 
@@ -856,7 +856,7 @@ namespace TrimViewer
         /// "007" becomes "7" and "-05" becomes "-5", and unparsable text becomes "0". The caret
         /// keeps its distance from the end of the text.
         /// </summary>
-        private void TextBoxNumericInputTextChageProc(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        private void TextBoxNumericInputTextChangeProc(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
             if (!(sender is System.Windows.Controls.TextBox))
             {
@@ -1070,7 +1070,7 @@ namespace TrimViewer
             }
             // Normalise first, then parse the cleaned text for the time display. Callers pass the
             // absolute value, so negative presets show the same time as positive ones.
-            TextBoxNumericInputTextChageProc(sender, e);
+            TextBoxNumericInputTextChangeProc(sender, e);
 
             //変換したフレームを取得
             int nowFrame = Int32.TryParse(TextBoxFrameNum0.Text, out nowFrame) ? nowFrame : 0;
@@ -1082,7 +1082,7 @@ namespace TrimViewer
             {
                 return;
             }
-            TextBoxNumericInputTextChageProc(sender, e);
+            TextBoxNumericInputTextChangeProc(sender, e);
 
             //変換したフレームを取得
             int nowFrame = Int32.TryParse(TextBoxFrameNum1.Text, out nowFrame) ? nowFrame : 0;
@@ -1094,7 +1094,7 @@ namespace TrimViewer
             {
                 return;
             }
-            TextBoxNumericInputTextChageProc(sender, e);
+            TextBoxNumericInputTextChangeProc(sender, e);
 
             //変換したフレームを取得
             int nowFrame = Int32.TryParse(TextBoxFrameNum2.Text, out nowFrame) ? nowFrame : 0;
@@ -1106,7 +1106,7 @@ namespace TrimViewer
             {
                 return;
             }
-            TextBoxNumericInputTextChageProc(sender, e);
+            TextBoxNumericInputTextChangeProc(sender, e);
 
             //変換したフレームを取得
             int nowFrame = Int32.TryParse(TextBoxFrameNum3.Text, out nowFrame) ? nowFrame : 0;
@@ -1118,7 +1118,7 @@ namespace TrimViewer
             {
                 return;
             }
-            TextBoxNumericInputTextChageProc(sender, e);
+            TextBoxNumericInputTextChangeProc(sender, e);
 
             //変換したフレームを取得
             int nowFrame = Int32.TryParse(TextBoxFrameNum4.Text, out nowFrame) ? nowFrame : 0;
@@ -1130,7 +1130,7 @@ namespace TrimViewer
             {
                 return;
             }
-            TextBoxNumericInputTextChageProc(sender, e);
+            TextBoxNumericInputTextChangeProc(sender, e);
 
             //変換したフレームを取得
             int nowFrame = Int32.TryParse(TextBoxFrameNum5.Text, out nowFrame) ? nowFrame : 0;
@@ -1142,7 +1142,7 @@ namespace TrimViewer
             {
                 return;
             }
-            TextBoxNumericInputTextChageProc(sender, e);
+            TextBoxNumericInputTextChangeProc(sender, e);
 
             //変換したフレームを取得
             int nowFrame = Int32.TryParse(TextBoxFrameNum6.Text, out nowFrame) ? nowFrame : 0;
@@ -1154,7 +1154,7 @@ namespace TrimViewer
             {
                 return;
             }
-            TextBoxNumericInputTextChageProc(sender, e);
+            TextBoxNumericInputTextChangeProc(sender, e);
 
             //変換したフレームを取得
             int nowFrame = Int32.TryParse(TextBoxFrameNum7.Text, out nowFrame) ? nowFrame : 0;
@@ -1166,7 +1166,7 @@ namespace TrimViewer
             {
                 return;
             }
-            TextBoxNumericInputTextChageProc(sender, e);
+            TextBoxNumericInputTextChangeProc(sender, e);
 
             //変換したフレームを取得
             int nowFrame = Int32.TryParse(TextBoxFrameNum8.Text, out nowFrame) ? nowFrame : 0;
@@ -1178,7 +1178,7 @@ namespace TrimViewer
             {
                 return;
             }
-            TextBoxNumericInputTextChageProc(sender, e);
+            TextBoxNumericInputTextChangeProc(sender, e);
 
             //変換したフレームを取得
             int nowFrame = Int32.TryParse(TextBoxFrameNum9.Text, out nowFrame) ? nowFrame : 0;
@@ -1194,7 +1194,7 @@ namespace TrimViewer
             {
                 return;
             }
-            TextBoxNumericInputTextChageProc(sender, e);
+            TextBoxNumericInputTextChangeProc(sender, e);
         }
 
         private void TextBoxPageDownNum_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
@@ -1203,7 +1203,7 @@ namespace TrimViewer
             {
                 return;
             }
-            TextBoxNumericInputTextChageProc(sender, e);
+            TextBoxNumericInputTextChangeProc(sender, e);
         }
 
 
@@ -1213,7 +1213,7 @@ namespace TrimViewer
             {
                 return;
             }
-            TextBoxNumericInputTextChageProc(sender, e);
+            TextBoxNumericInputTextChangeProc(sender, e);
         }
 
         private void TextBoxArrowKeyD_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
@@ -1222,7 +1222,7 @@ namespace TrimViewer
             {
                 return;
             }
-            TextBoxNumericInputTextChageProc(sender, e);
+            TextBoxNumericInputTextChangeProc(sender, e);
         }
 
         private void TextBoxArrowKeyL_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
@@ -1231,7 +1231,7 @@ namespace TrimViewer
             {
                 return;
             }
-            TextBoxNumericInputTextChageProc(sender, e);
+            TextBoxNumericInputTextChangeProc(sender, e);
         }
 
         private void TextBoxArrowKeyR_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
@@ -1240,7 +1240,7 @@ namespace TrimViewer
             {
                 return;
             }
-            TextBoxNumericInputTextChageProc(sender, e);
+            TextBoxNumericInputTextChangeProc(sender, e);
         }
         #endregion
         #region サムネイルサイズ設定処理
@@ -1259,7 +1259,7 @@ namespace TrimViewer
                 return;
             }
 
-            TextBoxNumericInputTextChageProc(sender, e);
+            TextBoxNumericInputTextChangeProc(sender, e);
 
             // With the aspect lock on, the height follows the width at 16:9 using integer
             // division. For example, 320 gives 180, and 100 gives 56.
@@ -1295,7 +1295,7 @@ namespace TrimViewer
                 return;
             }
 
-            TextBoxNumericInputTextChageProc(sender, e);
+            TextBoxNumericInputTextChangeProc(sender, e);
 
             // With the aspect lock on, the width follows the height at 16:9. For example, 180
             // gives 320, and 56 gives 99 because of truncation.

@@ -490,7 +490,7 @@ namespace TrimViewer
                 this.MovieInfo.Text = "Movie Time " + this.GetFrameToTimeSpanString(this._totalFramDisp, this._mov_fps) + " / " + this._totalFramDisp.ToString("#,0");
                 this.TrimInfoUpdate();
 
-                this.DefForcus();
+                this.DefFocus();
                 // Setting Maximum and the selection band can raise ValueChanged. Clearing the flag
                 // only after setup lets user slider moves through.
                 this._sliderValueChangedByProgram = false;
@@ -910,7 +910,7 @@ namespace TrimViewer
                 this.ThumbCanvas.Height = this.scroll_panel_height + 2;
                 this.ScrollGrid.Height = this.ThumbCanvas.Height + this.SliderCanvas.Height;
                 this.ThumbGrid.Height = new GridLength(this.ScrollGrid.Height);
-                this.IsScrollResrt = true;
+                this.IsScrollReset = true;
                 this.scrollPanelSizeChange = true; //サムネ更新時サイズ設定
                 this.UpdateThumb();
             }
@@ -947,7 +947,7 @@ namespace TrimViewer
             {
                 this.PreviewPlayStop();
             }
-            this.IsScrollResrt = true;
+            this.IsScrollReset = true;
             this.scrollPanelSizeChange = true; //サムネ更新時サイズ設定
             this.sliderImage.Width = this.SliderCanvas.Width = this.trimSlider.Width = this.PreviewGrid.ActualWidth - 4;
             this.PreviewSizeUpdate();
@@ -1706,7 +1706,7 @@ namespace TrimViewer
                 return;
             }
             await this.DrawPreviewAsync(nextframe);
-            this.DefForcus();
+            this.DefFocus();
         }
         /// <summary>
         /// Aims for about 20 ticks. Long videos round the spacing down to multiples of 1800 or 9000
@@ -1792,7 +1792,7 @@ namespace TrimViewer
                 }
             }
             this._sliderValueChangedByProgram = false;
-            this.DefForcus();
+            this.DefFocus();
         }
         private void TrimSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
@@ -1938,8 +1938,8 @@ namespace TrimViewer
             }
             this.TrimInfoUpdate();
             this.TrimListBox.ScrollIntoView(this.TrimListBox.SelectedItem);
-            this.IsScrollResrt = true;
-            this.DefForcus();
+            this.IsScrollReset = true;
+            this.DefFocus();
             if (!this.IsKeyProc)
             {
                 UpdateThumb();
@@ -1961,7 +1961,7 @@ namespace TrimViewer
                 }
             }
             CmInfoListBox.ScrollIntoView(this.CmInfoListBox.SelectedItem);
-            this.DefForcus();
+            this.DefFocus();
         }
 
         /// <summary>
@@ -2112,7 +2112,7 @@ namespace TrimViewer
                     if (setFrameNo >= tr.Start && setFrameNo <= tr.End)
                     {
                         isActiveFind = true;
-                        this.IsScrollResrt = true;
+                        this.IsScrollReset = true;
                         this.TrimListBox.SelectedIndex = i;
                         break;
                     }
@@ -2252,37 +2252,37 @@ namespace TrimViewer
                 "/ L " + this.ArrowKeyLNum.ToString() +
                 "/ R " + this.ArrowKeyRNum.ToString());
             this.DebugInfoAdd(13, "【SafeMargin】:  " + this.MovieEnd_SafeMargin.ToString());
-            string srtNearPanel;
-            srtNearPanel = "【NearThumb】: [" + this.NearPanelMode.ToString() + "] ";
+            string strNearPanel;
+            strNearPanel = "【NearThumb】: [" + this.NearPanelMode.ToString() + "] ";
             switch(NearPanelMode)
             {
                 case 1:
-                    srtNearPanel += "50%/ Scroll 30f";
+                    strNearPanel += "50%/ Scroll 30f";
                     break;
                 case 2:
-                    srtNearPanel += "75%/ Scroll 30f";
+                    strNearPanel += "75%/ Scroll 30f";
                     break;
                 case 3:
-                    srtNearPanel += "100%/ Scroll 30f";
+                    strNearPanel += "100%/ Scroll 30f";
                     break;
                 case 4:
-                    srtNearPanel += "非表示/ Scroll 15f";
+                    strNearPanel += "非表示/ Scroll 15f";
                     break;
                 case 5:
-                    srtNearPanel += "50%/ Scroll 15f";
+                    strNearPanel += "50%/ Scroll 15f";
                     break;
                 case 6:
-                    srtNearPanel += "75%/ Scroll 15f";
+                    strNearPanel += "75%/ Scroll 15f";
                     break;
                 case 7:
-                    srtNearPanel += "100%/ Scroll 15f";
+                    strNearPanel += "100%/ Scroll 15f";
                     break;
                 case 0:
                 default:
-                    srtNearPanel += "非表示/ Scroll 30f";
+                    strNearPanel += "非表示/ Scroll 30f";
                     break;
             }
-            DebugInfoAdd(14, srtNearPanel);
+            DebugInfoAdd(14, strNearPanel);
             if(this.tbuff != null)
             {
                 this.DebugInfoAdd(15, "【ThumbCache】:  " + this.tbuff.Count.ToString() + "/ " + ThumbBufferMax.ToString());
@@ -2320,7 +2320,7 @@ namespace TrimViewer
                         this.TrimChangeResetPreview(tr.Start);
                         this.TrimInfoUpdate();
 
-                        this.IsScrollResrt = true;
+                        this.IsScrollReset = true;
                         this.UpdateThumb();
                         this.PreviewTrimColorUpdate(this.trimList, this.trimList[this.TrimListBox.SelectedIndex], this.NowDispPreviewFrameNum, this.SliderFrameCount, this.SliderFrameToTime, this.PreviewGrid);
                         this.WriteFrameInfo("Trim[" + tr.No.ToString() + 
@@ -2368,7 +2368,7 @@ namespace TrimViewer
                         this.TrimChangeResetPreview(tr.End);
                         this.TrimInfoUpdate();
 
-                        this.IsScrollResrt = true;
+                        this.IsScrollReset = true;
                         this.UpdateThumb();
                         this.PreviewTrimColorUpdate(this.trimList, this.trimList[this.TrimListBox.SelectedIndex], this.NowDispPreviewFrameNum, this.SliderFrameCount, this.SliderFrameToTime, this.PreviewGrid);
                         this.WriteFrameInfo("Trim[" + tr.No.ToString() + 
@@ -2700,7 +2700,7 @@ namespace TrimViewer
         {
             this.TrimInsert();
             this.UpdateSliderImage();
-            this.IsScrollResrt = true;
+            this.IsScrollReset = true;
             this.UpdateThumb();
             this.TrimInfoUpdate();
         }
@@ -2761,7 +2761,7 @@ namespace TrimViewer
         {
             this.TrimDel();
             this.UpdateSliderImage();
-            this.IsScrollResrt = true;
+            this.IsScrollReset = true;
             this.UpdateThumb();
             this.TrimInfoUpdate();
         }
@@ -2819,7 +2819,7 @@ namespace TrimViewer
         /// </summary>
         private void ThumbnailFullDraw()
         {
-            this.IsScrollResrt = true; //強制的にサムネ更新
+            this.IsScrollReset = true; //強制的にサムネ更新
             if (!IsLeftKeyUpReDraw) return;
             this.UpdateThumb();
         }
@@ -2861,7 +2861,7 @@ namespace TrimViewer
             this.WriteFrameInfo("SetPreview(Top): [" + tr.No.ToString() + "] " + tr.Start.ToString(), Brushes.Blue);
             await this.DrawPreviewAsync(tr.Start);
             this.IsDrawPreview = false;
-            this.DefForcus();
+            this.DefFocus();
             UpdateThumb();
         }
 
@@ -2875,14 +2875,14 @@ namespace TrimViewer
             return ltr[no];
         }
 
-        private async void PeviewTrimEndAsync()
+        private async void PreviewTrimEndAsync()
         {
             this.IsDrawPreview = true;
             TrimRange tr = this.GetNowTrimRange(this.trimList, this.TrimListBox);
             this.WriteFrameInfo("SetPreview(End): [" + tr.No.ToString() + "] " + tr.End.ToString(), Brushes.Blue);
             await this.DrawPreviewAsync(tr.End);
             this.IsDrawPreview = false;
-            this.DefForcus();
+            this.DefFocus();
             this.UpdateThumb();
         }
 
@@ -2893,21 +2893,21 @@ namespace TrimViewer
 
         private void EndButton_Click(object sender, RoutedEventArgs e)
         {
-            this.PeviewTrimEndAsync();
+            this.PreviewTrimEndAsync();
         }
 
         /// <summary>
         /// Parks keyboard focus on the play button after list and slider interaction.
         /// </summary>
-        private void DefForcus()
+        private void DefFocus()
         {
             this.PlayButton.Focus();
         }
 
-        private String ImgCalcTime(int flameNo)
+        private String ImgCalcTime(int frameNo)
         {
-            if (flameNo == 0) return "00.00.00.000";
-            Double wk = flameNo * 1000 / vCapture.Fps;
+            if (frameNo == 0) return "00.00.00.000";
+            Double wk = frameNo * 1000 / vCapture.Fps;
             int sec = (int)(wk / 1000 / 3600);
             String fName = sec.ToString("D2") + ".";
             wk = wk % 3600000;
@@ -2917,7 +2917,7 @@ namespace TrimViewer
             sec = (int)(wk / 1000);
             fName += sec.ToString("D2") + ".";
             wk = wk % 1000;
-            fName += ((int)wk).ToString("D3")+"_"+flameNo.ToString();
+            fName += ((int)wk).ToString("D3")+"_"+frameNo.ToString();
             return fName;
         }
 
@@ -3214,7 +3214,7 @@ namespace TrimViewer
                         if (this.TrimInsert())
                         {
                             this.UpdateSliderImage();
-                            this.IsScrollResrt = true;
+                            this.IsScrollReset = true;
                             this.UpdateThumb();
                             this.TrimInfoUpdate();
                             this.PreviewTrimColorUpdate(this.trimList, this.trimList[this.TrimListBox.SelectedIndex], this.NowDispPreviewFrameNum, this.SliderFrameCount, this.SliderFrameToTime, this.PreviewGrid);
@@ -3226,7 +3226,7 @@ namespace TrimViewer
                         if (this.TrimDel())
                         {
                             this.UpdateSliderImage();
-                            this.IsScrollResrt = true;
+                            this.IsScrollReset = true;
                             this.UpdateThumb();
                             this.TrimInfoUpdate();
                             this.PreviewTrimColorUpdate(this.trimList, this.trimList[this.TrimListBox.SelectedIndex], this.NowDispPreviewFrameNum, this.SliderFrameCount, this.SliderFrameToTime, this.PreviewGrid);
@@ -3243,7 +3243,7 @@ namespace TrimViewer
                     // The label mode cycles 0 → 1 → 2 → 3 → 0.
                     this.ThumbTimeMode = ((this.ThumbTimeMode + 1) & 0x0003);
                     this.WriteFrameInfo("Thumb code change : " + this.ThumbTimeMode.ToString(), Brushes.Blue);
-                    this.IsScrollResrt = true;
+                    this.IsScrollReset = true;
                     this.UpdateThumb();
                     break;
                 case Key.I:
@@ -3266,7 +3266,7 @@ namespace TrimViewer
                     // The near-panel mode cycles 0 to 7, and the strip step and image sizes follow
                     // it.
                     this.NearPanelMode = ((this.NearPanelMode + 1) & 0x0007);
-                    this.IsScrollResrt = true;
+                    this.IsScrollReset = true;
                     this.NearPanelSizeUpdate();
                     this.CMInfoSizeUpdate();
                     this.PreviewSizeUpdate();
@@ -3332,7 +3332,7 @@ namespace TrimViewer
                             this.IsKeyProc = true;
                             this.TrimListChangeAsync(-1, false);
                             this.IsKeyProc = false;
-                            this.IsScrollResrt = true;
+                            this.IsScrollReset = true;
                             this.UpdateThumb();
                             this.PreviewTrimColorUpdate(this.trimList, this.trimList[this.TrimListBox.SelectedIndex], this.NowDispPreviewFrameNum, this.SliderFrameCount, this.SliderFrameToTime, this.PreviewGrid);
                             this.TrimInfoUpdate();
@@ -3368,7 +3368,7 @@ namespace TrimViewer
                             this.IsKeyProc = true;
                             this.TrimListChangeAsync(1, false);
                             this.IsKeyProc = false;
-                            this.IsScrollResrt = true;
+                            this.IsScrollReset = true;
                             this.UpdateThumb();
                             this.PreviewTrimColorUpdate(this.trimList, this.trimList[this.TrimListBox.SelectedIndex], this.NowDispPreviewFrameNum, this.SliderFrameCount, this.SliderFrameToTime, this.PreviewGrid);
                             this.TrimInfoUpdate();
@@ -3472,7 +3472,7 @@ namespace TrimViewer
                 case System.Windows.Input.Key.End:
                     if (!ctrlRKey)
                     {
-                        this.PeviewTrimEndAsync();
+                        this.PreviewTrimEndAsync();
                     }
                     else
                     {
@@ -3525,7 +3525,7 @@ namespace TrimViewer
         private Int32 scroll_frame_image_height = SCROLL_FRAME_IMAGE_HEIGHT_DEF; //99
         private Int32 scroll_frame_disp_width = SCROLL_FRAME_IMAGE_WIDTH_DEF + 2;//178
         private Int32 scroll_skip_frame = SCROLL_SKIP_FRAME;
-        private bool IsScrollResrt = true;
+        private bool IsScrollReset = true;
         private bool IsScrollUpdateNowFlag = false;
         /// <summary>
         /// First frame of the last strip drawn. It is also the base for mouse hit-testing.
@@ -3672,11 +3672,11 @@ namespace TrimViewer
             // 2×30 = 1170.
             int scollTopFrame = nowFrameNumSkip - ((this.scrollFrameDispCount / 2 - 1) * scroll_skip_frame);
             
-            // IsScrollResrt forces a rebuild after trim edits, resizes and mode changes. It is
+            // IsScrollReset forces a rebuild after trim edits, resizes and mode changes. It is
             // cleared before drawing starts.
-            if (this.IsScrollResrt || (this.oldScrollTopFrame != scollTopFrame) || (this.oldScrollImage == null))
+            if (this.IsScrollReset || (this.oldScrollTopFrame != scollTopFrame) || (this.oldScrollImage == null))
             {
-                this.IsScrollResrt = false;
+                this.IsScrollReset = false;
                 //画像更新
                 this.oldScrollTopFrame = scollTopFrame;
                 if (this.oldScrollImage != null) this.oldScrollImage.Dispose();
@@ -3831,7 +3831,7 @@ namespace TrimViewer
             double oscroll_dps = ((nowFrameNumSkip - scollTopFrame) / this.scroll_skip_frame * this.scroll_frame_disp_width) - scrollCenterLeft + dp;
             int scrollDispX;
             // Negative offsets are clamped to 0. The value is stored for mouse hit-testing in
-            // GetThmbnailFrame.
+            // GetThumbnailFrame.
             if(oscroll_dps >= 0)
             {
                 scrollDispX  = this.oldScrollDispPosX = (int)oscroll_dps;
@@ -4369,7 +4369,7 @@ namespace TrimViewer
             this.UpdateThumb();
         }
 
-        private async void SetFarmeFromMouse(int frameNo)
+        private async void SetFrameFromMouse(int frameNo)
         {
             await this.DrawPreviewAsync(frameNo);
         }
@@ -4379,7 +4379,7 @@ namespace TrimViewer
         /// and mouse 100 give 398/178 = 2, so first frame + 60 at step 30. Returns −1 when the
         /// strip is hidden.
         /// </summary>
-        private int GetThmbnailFrame()
+        private int GetThumbnailFrame()
         {
             if (!this.IsScrollDisp) return -1;
             //マウスの現在位置取得
@@ -4395,8 +4395,8 @@ namespace TrimViewer
         }
         private void StackPanelThumb_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            int frame = this.GetThmbnailFrame();
-            this.SetFarmeFromMouse(frame);
+            int frame = this.GetThumbnailFrame();
+            this.SetFrameFromMouse(frame);
         }
         private void StackPanelThumb_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
@@ -4406,7 +4406,7 @@ namespace TrimViewer
         /// </summary>
         private DispatcherTimer mouse_timer;
         private bool IsMouseMoveRight = false;
-        private int MouseMovePich;
+        private int MouseMovePitch;
 
         /// <summary>
         /// Each tick, about 30 per second, steps by the zone under the mouse. Without
@@ -4416,21 +4416,21 @@ namespace TrimViewer
         /// </summary>
         private void MouseTimerMethod(Object sender, EventArgs e)
         {
-            if(MouseMovePich == 0) {
+            if(MouseMovePitch == 0) {
                 return;
             }
             int movx;
             if (!this.IsRightButtonInc)
             {
-                movx = this.MouseMovePich * this.MouseRightButtonMagnification;
+                movx = this.MouseMovePitch * this.MouseRightButtonMagnification;
             }
             else
             {
-                if (MouseMovePich < -1) movx = (this.MouseMovePich + 1) * this.MouseRightButtonMagnification;
-                else if (MouseMovePich > 1) movx = (this.MouseMovePich - 1) * this.MouseRightButtonMagnification;
-                else movx = this.MouseMovePich;
+                if (MouseMovePitch < -1) movx = (this.MouseMovePitch + 1) * this.MouseRightButtonMagnification;
+                else if (MouseMovePitch > 1) movx = (this.MouseMovePitch - 1) * this.MouseRightButtonMagnification;
+                else movx = this.MouseMovePitch;
             }
-            this.SetFarmeFromMouse(this.NowDispPreviewFrameNum + movx);
+            this.SetFrameFromMouse(this.NowDispPreviewFrameNum + movx);
         }
         private void MouseStopTimer(object sender, CancelEventArgs e)
         {
@@ -4450,34 +4450,34 @@ namespace TrimViewer
         /// Zone from −5 to 5 by distance from the centre tile. A dead band one position-marker
         /// wide, right of centre, gives 0.
         /// </summary>
-        private void GetMouseMovePich()
+        private void GetMouseMovePitch()
         {
             if (!this.IsScrollDisp) return;
             System.Windows.Point mp = Mouse.GetPosition(ThumbCanvas);
             int center = (int)((this.PreviewGrid.ActualWidth - 2) / this.scroll_frame_disp_width + 2) / 2 - 1;
             center *= this.scroll_frame_disp_width;
-            int pich = 0;
+            int pitch = 0;
             if (mp.X < center)
             {
-                pich = -1 + (int)Math.Floor(mp.X - center) / this.scroll_frame_disp_width;
-                if (pich < -5) pich = -5;
+                pitch = -1 + (int)Math.Floor(mp.X - center) / this.scroll_frame_disp_width;
+                if (pitch < -5) pitch = -5;
             } 
             else if (mp.X > (center + 1 + this.scroll_frame_image_width/scroll_skip_frame))
             {
-                pich = 1 + (int)Math.Floor(mp.X - center) / this.scroll_frame_disp_width;
-                if (pich > 5) pich = 5;
+                pitch = 1 + (int)Math.Floor(mp.X - center) / this.scroll_frame_disp_width;
+                if (pitch > 5) pitch = 5;
             }
-            this.MouseMovePich = pich;
+            this.MouseMovePitch = pitch;
             String mess;
             if (!this.IsRightButtonInc)
             {
-                mess = "ThumbMove(frame): " + this.MouseMovePich.ToString() + " (x" + this.MouseRightButtonMagnification.ToString() + ")";
+                mess = "ThumbMove(frame): " + this.MouseMovePitch.ToString() + " (x" + this.MouseRightButtonMagnification.ToString() + ")";
             }
             else
             {
-                if (MouseMovePich < -1) mess = "ThumbMove(frame): " + (this.MouseMovePich+1).ToString() + " (x" + this.MouseRightButtonMagnification.ToString() + ")";
-                else if (MouseMovePich > 1) mess = "ThumbMove(frame): " + (this.MouseMovePich-1).ToString() + " (x" + this.MouseRightButtonMagnification.ToString() + ")";
-                else mess = "ThumbMove(frame): " + this.MouseMovePich.ToString() + " (near step)";
+                if (MouseMovePitch < -1) mess = "ThumbMove(frame): " + (this.MouseMovePitch+1).ToString() + " (x" + this.MouseRightButtonMagnification.ToString() + ")";
+                else if (MouseMovePitch > 1) mess = "ThumbMove(frame): " + (this.MouseMovePitch-1).ToString() + " (x" + this.MouseRightButtonMagnification.ToString() + ")";
+                else mess = "ThumbMove(frame): " + this.MouseMovePitch.ToString() + " (near step)";
             }
             this.WriteFrameInfo(mess, Brushes.Black);
         }
@@ -4498,7 +4498,7 @@ namespace TrimViewer
         private void StackPanelThumb_MouseRightButtonDown(object sender, MouseButtonEventArgs e)
         {
             this.IsMouseMoveRight = true;
-            this.GetMouseMovePich();
+            this.GetMouseMovePitch();
             if (this.mouse_timer == null) this.SetMouseRightInit();
             this.mouse_timer.Start();
         }
@@ -4521,72 +4521,72 @@ namespace TrimViewer
         {
             if (!this.IsScrollDisp) return;
             if (!this.IsMouseMoveRight) return;
-            this.GetMouseMovePich();
+            this.GetMouseMovePitch();
         }
 
         private void NearFramePad1_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            this.SetFarmeFromMouse(this.NowDispPreviewFrameNum - 8);
+            this.SetFrameFromMouse(this.NowDispPreviewFrameNum - 8);
         }
         private void NearFramePad2_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            this.SetFarmeFromMouse(this.NowDispPreviewFrameNum - 7);
+            this.SetFrameFromMouse(this.NowDispPreviewFrameNum - 7);
         }
         private void NearFramePad3_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            this.SetFarmeFromMouse(this.NowDispPreviewFrameNum - 6);
+            this.SetFrameFromMouse(this.NowDispPreviewFrameNum - 6);
         }
         private void NearFramePad4_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            this.SetFarmeFromMouse(this.NowDispPreviewFrameNum - 5);
+            this.SetFrameFromMouse(this.NowDispPreviewFrameNum - 5);
         }
         private void NearFrameF1_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            this.SetFarmeFromMouse(this.NowDispPreviewFrameNum - 4);
+            this.SetFrameFromMouse(this.NowDispPreviewFrameNum - 4);
         }
         private void NearFrameF2_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            this.SetFarmeFromMouse(this.NowDispPreviewFrameNum - 3);
+            this.SetFrameFromMouse(this.NowDispPreviewFrameNum - 3);
         }
         private void NearFrameF3_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            this.SetFarmeFromMouse(this.NowDispPreviewFrameNum - 2);
+            this.SetFrameFromMouse(this.NowDispPreviewFrameNum - 2);
         }
         private void NearFrameF4_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            this.SetFarmeFromMouse(this.NowDispPreviewFrameNum - 1);
+            this.SetFrameFromMouse(this.NowDispPreviewFrameNum - 1);
         }
         private void NearFrameF5_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            this.SetFarmeFromMouse(this.NowDispPreviewFrameNum + 1);
+            this.SetFrameFromMouse(this.NowDispPreviewFrameNum + 1);
         }
         private void NearFrameF6_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            this.SetFarmeFromMouse(this.NowDispPreviewFrameNum + 2);
+            this.SetFrameFromMouse(this.NowDispPreviewFrameNum + 2);
         }
         private void NearFrameF7_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            this.SetFarmeFromMouse(this.NowDispPreviewFrameNum + 3);
+            this.SetFrameFromMouse(this.NowDispPreviewFrameNum + 3);
         }
         private void NearFrameF8_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            this.SetFarmeFromMouse(this.NowDispPreviewFrameNum + 4);
+            this.SetFrameFromMouse(this.NowDispPreviewFrameNum + 4);
         }
         private void NearFramePad5_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            this.SetFarmeFromMouse(this.NowDispPreviewFrameNum + 5);
+            this.SetFrameFromMouse(this.NowDispPreviewFrameNum + 5);
         }
         private void NearFramePad6_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            this.SetFarmeFromMouse(this.NowDispPreviewFrameNum + 6);
+            this.SetFrameFromMouse(this.NowDispPreviewFrameNum + 6);
         }
         private void NearFramePad7_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            this.SetFarmeFromMouse(this.NowDispPreviewFrameNum + 7);
+            this.SetFrameFromMouse(this.NowDispPreviewFrameNum + 7);
         }
         private void NearFramePad8_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            this.SetFarmeFromMouse(this.NowDispPreviewFrameNum + 8);
+            this.SetFrameFromMouse(this.NowDispPreviewFrameNum + 8);
         }
 
         /// <summary>
